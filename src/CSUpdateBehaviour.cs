@@ -80,7 +80,7 @@ public class CSUpdateBehaviour : UpdateBehaviour
             }
             yield return 0;
         }
-        GoToGame();
+        UpdateManager.INSTANCE.OnCancleUpdateInit(() => { GoToGame(); });
     }
 
 	void init(){

@@ -43,6 +43,11 @@ namespace Bradalia.Raven {
             get { return m_Events; }
         }
 
+        public Boolean IsEnabled
+        {
+            get { return m_IsEnabled; }
+        }
+
         #endregion
 
         /// <summary>

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Mideno.Common
+{
+    /// <summary>
+    /// Sits on the AssetBundleHub object beside AssetBundleManager; no script calls into it.
+    /// </summary>
+    public class ABResourceLoader : MonoBehaviour
+    {
+    }
+}

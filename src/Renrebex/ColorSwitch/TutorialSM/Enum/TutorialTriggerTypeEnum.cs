@@ -1,0 +1,6 @@
+namespace Renrebex.ColorSwitch.TutorialSM.Enum {
+	public enum TutorialTriggerTypeEnum {
+		OnGameStarted,
+		OnBlockPlaced
+	}
+}
