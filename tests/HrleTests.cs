@@ -60,6 +60,10 @@ namespace Tests
 			listener.Close();
 			Engine.Reset();
 			Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", null);
+			if (Directory.Exists(persistent))
+			{
+				Directory.Delete(persistent, true);
+			}
 		}
 
 		private static HrleWorker NewWorker()
@@ -184,25 +188,23 @@ namespace Tests
 		}
 
 		[Fact]
-		public void BrokenBundleIsLoggedAndOtherPartsLoad()
+		public void BrokenFileIsLoggedAndOtherPartsLoad()
 		{
-			string bundle = Path.Combine(Application.streamingAssetsPath, "Hrle", "difficulty_packages.json");
-			string text = File.ReadAllText(bundle);
+			new HrleConfigHandler().SaveSaveMeTypesCache(JSONNode.Parse(SaveMes), "u1");
+			File.WriteAllText(Path.Combine(persistent, "hrle_difficulty_packages.json"), "[{\"id\":");
 			TextWriter error = Console.Error;
 			StringWriter log = new StringWriter();
+			Console.SetError(log);
 			try
 			{
-				File.WriteAllText(bundle, "[{\"id\":");
-				Console.SetError(log);
 				HrleConfig config = NewWorker().LoadConfig();
-				Assert.Empty(config.DifficultyPackages);
-				Assert.Equal(2, config.SaveMeTypes.Count);
-				Assert.Contains("difficulty_packages.json", log.ToString());
+				Assert.Equal(0.9f, config.SaveMeTypes["default"].GoodChance);
+				Assert.Equal(3, config.DifficultyPackages.Count);
+				Assert.Contains("hrle_difficulty_packages.json", log.ToString());
 			}
 			finally
 			{
 				Console.SetError(error);
-				File.WriteAllText(bundle, text);
 			}
 		}
 

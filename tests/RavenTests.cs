@@ -20,6 +20,7 @@ namespace Tests
 
         static readonly int ValueId = Shader.PropertyToID("_Value");
         static readonly int GlobalId = Shader.PropertyToID("_GlobalShine");
+        static readonly int EarlyId = Shader.PropertyToID("_Early");
 
         RavenSequence sequence;
         RavenPropertyTrack track;
@@ -132,12 +133,13 @@ namespace Tests
             RavenBookmarkTrack bookmarks = track.gameObject.AddComponent<RavenBookmarkTrack>();
             bookmarks.Events.Add(new RavenEvent { m_StartTime = 1, m_BookmarkName = "MORPH_OUT" });
             sequence.Tracks.Add(bookmarks);
-            AddFloat(track, 0, 1, 5, 6);
+            AddFloat(track, 0, 1, 5, 6).m_TargetMaterialPropertyId = EarlyId;
             AddFloat(track, 1, 0.5, 10, 20);
 
             sequence.Play("MORPH_OUT");
             Engine.RunFrame();
             Assert.InRange(material.GetFloat(ValueId), 10f, 10.5f);
+            Assert.Equal(0f, material.GetFloat(EarlyId));
             Engine.RunFrames(29);
             Assert.Equal(20f, material.GetFloat(ValueId));
             Assert.Equal(1, ends);
@@ -145,7 +147,7 @@ namespace Tests
             // An unknown bookmark plays from the start.
             sequence.Play("NO_DELAY");
             Engine.RunFrame();
-            Assert.InRange(material.GetFloat(ValueId), 5f, 5.1f);
+            Assert.InRange(material.GetFloat(EarlyId), 5f, 5.1f);
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace UnityEngine
         }
 
         /// <summary>Destroys every object (OnDisable/OnDestroy run), forgets scenes, prefabs, pending
-        /// destroys and loaded resources; Time back to 0.</summary>
+        /// destroys, loaded resources and shader globals; Time back to 0.</summary>
         public static void Reset()
         {
             foreach (GameObject go in s_Objects.ToArray())
@@ -109,6 +109,7 @@ namespace UnityEngine
             s_Prefabs.Clear();
             s_Destroys.Clear();
             Resources.s_Cache.Clear();
+            Shader.s_Globals.Clear();
             s_PendingScene = -1;
             s_Loading = false;
             s_InFrame = false;

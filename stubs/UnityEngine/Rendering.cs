@@ -37,51 +37,35 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
-        public Transform transform { get { return collider != null ? collider.transform : null; } }
     }
 
     public static class Physics
     {
-        /// <summary>
-        /// The nearest enabled collider of an active object (not on layer 2, Ignore Raycast) whose world
-        /// bounds the ray enters within maxDistance.
-        /// </summary>
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity)
+        /// <summary>The nearest enabled collider of an active object (not on layer 2, Ignore Raycast)
+        /// whose world bounds the ray enters.</summary>
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
         {
             hitInfo = new RaycastHit();
+            float nearest = float.PositiveInfinity;
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 float d;
-                if (c.enabled && c.gameObject.layer != 2 && c.bounds.IntersectRay(ray, out d) && d <= maxDistance
-                    && (hitInfo.collider == null || d < hitInfo.distance))
+                if (c.enabled && c.gameObject.layer != 2 && c.bounds.IntersectRay(ray, out d) && d < nearest)
                 {
-                    hitInfo = new RaycastHit { collider = c, distance = d, point = ray.GetPoint(d) };
+                    nearest = d;
+                    hitInfo.collider = c;
                 }
             }
             return hitInfo.collider != null;
         }
     }
 
-    public class Collider : Component
+    public abstract class Collider : Component
     {
         public bool enabled = true;
 
         /// <summary>World axis-aligned bounds.</summary>
-        public virtual Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
-
-        /// <summary>World bounds of a local box: the box around its eight transformed corners.</summary>
-        internal Bounds WorldBounds(Vector3 center, Vector3 size)
-        {
-            Bounds b = new Bounds(transform.TransformPoint(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 corner = new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
-                b.Encapsulate(transform.TransformPoint(center + Vector3.Scale(corner, size)));
-            }
-            return b;
-        }
+        public abstract Bounds bounds { get; }
     }
 
     public sealed class BoxCollider : Collider
@@ -89,31 +73,34 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
-        public override Bounds bounds { get { return WorldBounds(center, size); } }
+        /// <summary>The world box around the eight transformed corners of the local box.</summary>
+        public override Bounds bounds
+        {
+            get
+            {
+                Bounds b = new Bounds(transform.TransformPoint(center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 corner = new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f);
+                    b.Encapsulate(transform.TransformPoint(center + Vector3.Scale(corner, size)));
+                }
+                return b;
+            }
+        }
     }
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
     }
 
-    /// <summary>A blank texture: only its size.</summary>
+    /// <summary>A blank texture (the art is blank).</summary>
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-        }
     }
 
-    /// <summary>A blank sprite over a texture.</summary>
+    /// <summary>A blank sprite (the art is blank).</summary>
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-
-        internal Sprite(Texture2D texture) { this.texture = texture; }
     }
 
     public sealed class Shader : Object
@@ -131,7 +118,6 @@ namespace UnityEngine
         }
 
         public static void SetGlobalFloat(int nameID, float value) { s_Globals[nameID] = value; }
-        public static void SetGlobalFloat(string name, float value) { s_Globals[PropertyToID(name)] = value; }
 
         public static float GetGlobalFloat(int nameID)
         {
@@ -165,15 +151,10 @@ namespace UnityEngine
         }
 
         public void SetFloat(int nameID, float value) { m_Values[nameID] = value; }
-        public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public float GetFloat(int nameID) { return Get<float>(nameID); }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public void SetColor(int nameID, Color value) { m_Values[nameID] = value; }
-        public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public Color GetColor(int nameID) { return Get<Color>(nameID); }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public void SetVector(int nameID, Vector4 value) { m_Values[nameID] = value; }
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public Vector4 GetVector(int nameID) { return Get<Vector4>(nameID); }
         public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
         public void SetTexture(int nameID, Texture value) { m_Values[nameID] = value; }
@@ -182,7 +163,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         [SerializeField] Material m_Material;
         bool m_Instanced;
 

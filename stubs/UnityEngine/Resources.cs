@@ -11,13 +11,10 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
 
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
-
         /// <summary>
         /// A prefab registered under path (the template GameObject, or its component of systemTypeInstance);
-        /// else the file Resources/path.* beside the program as a blank Texture2D or Sprite (PNG size
-        /// read from its header) or a TextAsset with its text; null when there is none. The same object
-        /// is returned for the same path and type.
+        /// else the file Resources/path.* (blank art) beside the program as a blank Sprite or Texture2D; null
+        /// when there is none. The same object is returned for the same path and type.
         /// </summary>
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -32,26 +29,15 @@ namespace UnityEngine
             string[] files = Directory.Exists(dir) ? Directory.GetFiles(dir, Path.GetFileName(path) + ".*") : new string[0];
             if (files.Length == 0)
                 return null;
-            string file = files[0];
-            bool image = file.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase);
             if (systemTypeInstance == typeof(Sprite))
-                asset = image ? new Sprite(ReadTexture(file)) : null;
-            else if (systemTypeInstance.IsAssignableFrom(typeof(Texture2D)) && image)
-                asset = ReadTexture(file);
-            else if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)) && !image)
-                asset = new TextAsset(File.ReadAllText(file));
-            if (asset == null)
+                asset = new Sprite();
+            else if (systemTypeInstance.IsAssignableFrom(typeof(Texture2D)))
+                asset = new Texture2D();
+            else
                 return null;
             asset.name = Path.GetFileName(path);
             s_Cache[key] = asset;
             return asset;
-        }
-
-        static Texture2D ReadTexture(string file)
-        {
-            byte[] b = File.ReadAllBytes(file);
-            bool png = b.Length >= 24 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G';
-            return png ? new Texture2D(b[16] << 24 | b[17] << 16 | b[18] << 8 | b[19], b[20] << 24 | b[21] << 16 | b[22] << 8 | b[23]) : new Texture2D(0, 0);
         }
     }
 }

@@ -10,9 +10,9 @@ using Renrebex.ColorSwitch.States.Scene;
 
 namespace Renrebex.ColorSwitch {
 	/// <summary>
-	/// The game scene's root. On Awake it creates the game's services and loads the difficulty
-	/// config, the levels and the saved level stats, so every other component can use them from
-	/// its own Start; on Start it enters the pre-game of the furthest level reached.
+	/// The game scene's root, woken first. On Awake it creates the game's services and loads the
+	/// difficulty config, the levels and the saved level stats; once every component of the scene
+	/// has started (the frame after Start) it enters the pre-game of the furthest level reached.
 	/// </summary>
 	public class Main : Manager<Main> {
 		public CSUniverseData Universe = new CSUniverseData();
@@ -45,8 +45,8 @@ namespace Renrebex.ColorSwitch {
 		}
 
 		private void Start() {
-			Manager<SceneStateManager>.Instance.ChangeState<PreGameSceneStateController>(
-					new PreGameSceneStateControllerData(this.LevelManager.CurrentLevel, false));
+			this.MainExecutor.Post(() => Manager<SceneStateManager>.Instance.ChangeState<PreGameSceneStateController>(
+					new PreGameSceneStateControllerData(this.LevelManager.CurrentLevel, false)));
 		}
 	}
 }

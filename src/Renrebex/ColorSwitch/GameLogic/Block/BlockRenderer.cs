@@ -4,23 +4,17 @@ using UnityEngine.UI;
 namespace Renrebex.ColorSwitch.GameLogic.Block
 {
     /// <summary>
-    /// Draws a block: its kind and colour (the glow variant for the glow layer). The art is blank,
-    /// so the drawing is the block's three-character picture in Label; a renderer without a Label
-    /// only remembers what it shows.
+    /// Draws a block, or its glow for the glow layer. The art is blank, so the drawing is the
+    /// block's three-character picture in Label (the same for the glow); a renderer without a
+    /// Label draws nothing visible.
     /// </summary>
     public class BlockRenderer : MonoBehaviour
     {
         [SerializeField]
         private Text Label;
 
-        public BlockData Data { get; private set; }
-
-        public bool IsGlow { get; private set; }
-
         public void RenderBlock(BlockData data, bool glow = false)
         {
-            Data = data;
-            IsGlow = glow;
             if (Label != null)
             {
                 Label.text = data == null ? string.Empty : data.AsciiArt();
