@@ -2,6 +2,7 @@ using Renrebex.Analytics;
 using Renrebex.Analytics.BigQuery;
 using Renrebex.Logic;
 using Renrebex.Threading;
+using Mideno.Common;
 using Renrebex.ColorSwitch.Hrle;
 using Renrebex.ColorSwitch.Hrle.Utility;
 using Renrebex.ColorSwitch.Pool;
@@ -35,6 +36,12 @@ namespace Renrebex.ColorSwitch {
 			hrleWorker.ConfigHandler = new HrleConfigHandler();
 			this.HrleEngine = new HrleEngine(hrleWorker.LoadConfig(), hrleWorker.LoadUserSegmentationModel(), this.BqTracker);
 			this.SaveMeHelper = new SaveMeHelper(this.HrleEngine);
+			// Newer parts from the channel's URLs replace the config on a later frame.
+			hrleWorker.DownloadConfig(ChannelInfo.INSTANCE.hrleUrls, this.HrleEngine.Config, newConfig => {
+				if (newConfig != null) {
+					this.HrleEngine.Config = newConfig;
+				}
+			});
 			this.MainGameLogic = new MainGameLogic(this.BqTracker);
 			this.PurchaseHelper = new PurchaseHelper();
 
