@@ -92,13 +92,18 @@ namespace Tests
 			bool called = false;
 			HrleConfig result = null;
 			worker.DownloadConfig(urls, current, c => { called = true; result = c; });
-			for (int i = 0; i < 1000 && !called; i++)
+			RunFramesUntil(() => called);
+			return result;
+		}
+
+		private static void RunFramesUntil(Func<bool> done)
+		{
+			for (int i = 0; i < 1000 && !done(); i++)
 			{
 				Engine.RunFrame();
 				Thread.Sleep(5);
 			}
-			Assert.True(called);
-			return result;
+			Assert.True(done());
 		}
 
 		[Fact]
@@ -167,12 +172,7 @@ namespace Tests
 			// The result waits for the frame loop.
 			Thread.Sleep(300);
 			Assert.False(firstCalled);
-			for (int i = 0; i < 1000 && !firstCalled; i++)
-			{
-				Engine.RunFrame();
-				Thread.Sleep(5);
-			}
-			Assert.True(firstCalled);
+			RunFramesUntil(() => firstCalled);
 		}
 
 		[Theory]
