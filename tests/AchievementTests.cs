@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using Renrebex.ColorSwitch;
 using Renrebex.ColorSwitch.GameLogic;
+using Renrebex.ColorSwitch.GameLogic.Board;
 using SG;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
@@ -42,56 +42,50 @@ namespace Tests
                 Directory.Delete(persistent, true);
         }
 
-        static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent.transform, false);
-            return go.AddComponent<T>();
-        }
-
         [Fact]
         public void RowBindsFromSaveDataAndClaimsOnce()
         {
+            GameManager.Instance = null;
             PlayerPrefs.SetString("LevelStats", "[{\"level\":1,\"fails\":0,\"highScore\":2500,\"stars\":2}]");
-            MidenoJsonManager.GetInstance().Init();
-            new GameObject("Main").AddComponent<Main>();
-            GameObject panel = new GameObject("Panel", typeof(RectTransform));
-            panel.AddComponent<AchievementPanel>();
-            AchievementItem item = Child<AchievementItem>(panel, "Row");
-            item.nameText = Child<Text>(item.gameObject, "Name");
-            item.conditionText = Child<Text>(item.gameObject, "Condition");
-            item.numText = Child<Text>(item.gameObject, "Num");
-            item._slider = Child<Slider>(item.gameObject, "Slider");
-            Image button = Child<Image>(item.gameObject, "Button");
+            Program.RegisterScenes();
+            SceneManager.LoadScene(0);
+            Engine.RunFrames(112);
+            Program.Find("Game/UI/Bottom/Menu").GetComponent<Button>().onClick.Invoke();
+            Engine.RunFrames(2);
+            GameObject panel = Program.Find("Canvas/AchievementPanel").gameObject;
+            Transform content = panel.transform.Find("ScrollView/Content");
+            AchievementItem item = content.GetChild(0).GetComponent<AchievementItem>();
+            Image button = item.transform.Find("GetButton").GetComponent<Image>();
             List<Sprite> sprites = new List<Sprite>();
             foreach (string s in new[] { "Locked", "Claim", "Claimed" })
                 sprites.Add(Resources.Load<Sprite>("UI/Achievement/AchievementBtn" + s));
-            BindingFlags priv = BindingFlags.Instance | BindingFlags.NonPublic;
-            typeof(AchievementItem).GetField("getbutton", priv).SetValue(item, button);
-            typeof(AchievementItem).GetField("buttonSprites", priv).SetValue(item, sprites);
 
-            LoopScrollSendIndexSource.Instance.ProvideData(item.transform, 0);
             Assert.Equal("Cell 0", item.name);
             Assert.Equal("Rising Score", item.nameText.text);
             Assert.Equal("2500/100", item.numText.text);
             Assert.Same(sprites[1], button.sprite);
-            item.ButtonClick();
-            item.ButtonClick();
+            Claim(item);
+            Claim(item);
             Assert.Equal(2, MidenoSaveData.GetStages(101));
             Assert.Equal(100, PlayerPrefs.GetInt("Coins"));
             Assert.Same(sprites[2], button.sprite);
 
-            LoopScrollSendIndexSource.Instance.ProvideData(item.transform, 1);
-            item.ButtonClick();
+            Claim(content.Find("Cell 1"));
             Assert.Equal(1, PlayerPrefs.GetInt("Booster_" + BoosterType.TwoDirectionalRemover));
             Assert.Equal(1, PlayerPrefs.GetInt("Booster_" + BoosterType.CrossRemover));
 
-            LoopScrollSendIndexSource.Instance.ProvideData(item.transform, 2);
+            item = content.Find("Cell 2").GetComponent<AchievementItem>();
             Assert.Equal("2500/10000", item.numText.text);
-            Assert.Same(sprites[0], button.sprite);
+            Assert.Same(sprites[0], item.transform.Find("GetButton").GetComponent<Image>().sprite);
             Assert.True(panel.activeSelf);
-            item.ButtonClick();
+            Claim(item);
             Assert.False(panel.activeSelf);
+        }
+
+        // A tap on the row's claim button, as the Player's click does.
+        static void Claim(Component row)
+        {
+            row.transform.Find("GetButton").GetComponent<Button>().OnPointerClick(null);
         }
 
         // AchievementRedPoint is internal to the game assembly.

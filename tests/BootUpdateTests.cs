@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Mideno.Common;
+using Renrebex.ColorSwitch.GameLogic.Board;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -22,11 +23,12 @@ namespace Tests
         readonly string _persistent;
         readonly int _port;
         ResourceServer _server;
-        CSUpdateBehaviour _boot;
+        Transform _boot;
 
         public BootUpdateTests()
         {
             Engine.Reset();
+            GameManager.Instance = null;
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             _port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -49,44 +51,18 @@ namespace Tests
             Directory.Delete(_root, true);
         }
 
-        // Scene 0 as the Player builds it; scene 1 is a marker object.
+        // The Player's scene 0, whose boot goes on to its scene 1.
         void Boot()
         {
-            Engine.RegisterScene(0, () =>
-            {
-                GameObject root = new GameObject("UpdateCanvas", typeof(RectTransform));
-                foreach (string p in new[] { "Pnl/UpdateNoticPnl/txt_content", "Pnl/UpdateBar/txt_progress", "Pnl/UpdateBar/txt_size", "Pnl/txt_ver" })
-                    Add<Text>(root, p);
-                foreach (string p in new[] { "Update_End/btn_yes", "Update_End/btn_no", "Update_Error/btn_retry", "Update_Error/btn_noByError" })
-                    Add<Button>(root, "Pnl/UpdateNoticPnl/" + p);
-                Add<Image>(root, "Pnl/UpdateBar/bar_slider");
-                Add<Image>(root, "Pnl/loadingBg/loadingBg2");
-                _boot = root.AddComponent<CSUpdateBehaviour>();
-            });
-            Engine.RegisterScene(1, () => new GameObject("Scene1"));
+            Program.RegisterScenes();
             SceneManager.LoadScene(0);
             Engine.RunFrame();
+            _boot = Program.Find("UpdateCanvas");
         }
 
-        static void Add<T>(GameObject root, string path) where T : Component
-        {
-            Transform t = root.transform;
-            foreach (string name in path.Split('/'))
-            {
-                Transform child = t.Find(name);
-                if (child == null)
-                {
-                    child = new GameObject(name, typeof(RectTransform)).transform;
-                    child.SetParent(t, false);
-                }
-                t = child;
-            }
-            t.gameObject.AddComponent<T>();
-        }
+        string Text(string path) { return _boot.Find(path).GetComponent<Text>().text; }
 
-        string Text(string path) { return _boot.transform.Find(path).GetComponent<Text>().text; }
-
-        void Click(string path) { _boot.transform.Find("Pnl/UpdateNoticPnl/" + path).GetComponent<Button>().onClick.Invoke(); }
+        void Click(string path) { _boot.Find("Pnl/UpdateNoticPnl/" + path).GetComponent<Button>().OnPointerClick(null); }
 
         static string Md5(byte[] data) { return Convert.ToHexString(MD5.HashData(data)).ToLowerInvariant(); }
 
@@ -120,9 +96,9 @@ namespace Tests
             Boot();
             Assert.Equal("1.0.0", Text("Pnl/txt_ver"));
             Engine.RunFrames(99);
-            Assert.Null(GameObject.Find("Scene1"));
+            Assert.Null(GameObject.Find("Main"));
             Engine.RunFrames(10);
-            Assert.NotNull(GameObject.Find("Scene1"));
+            Assert.NotNull(GameObject.Find("Main"));
             Assert.DoesNotContain("cann't find Bundle", _err.ToString());
             Assert.NotNull(AssetBundleManager.Instance.LoadResource<GameObject>("prefab/ui/jinkecanvas", "jinkecanvas"));
             Assert.True(File.Exists(Path.Combine(AssetBundleManager.persistentPath, "tmpVer")));
@@ -145,7 +121,7 @@ namespace Tests
             Assert.Equal(0, PlayerPrefs.GetInt("InstallReady", 1));
             Assert.Empty(Directory.GetFiles(AssetBundleManager.tempPath, "*", SearchOption.AllDirectories));
             Assert.Contains("Call(onRestartGame, Move)", _out.ToString());
-            Assert.Null(GameObject.Find("Scene1"));
+            Assert.Null(GameObject.Find("Main"));
         }
 
         [Fact]
@@ -154,7 +130,7 @@ namespace Tests
             Boot();
             Click("Update_Error/btn_retry");
             Engine.RunFrames(5);
-            Assert.NotNull(GameObject.Find("Scene1"));
+            Assert.NotNull(GameObject.Find("Main"));
             Assert.DoesNotContain("onUpdateComplete", _out.ToString());
         }
 
@@ -169,7 +145,7 @@ namespace Tests
             Engine.RunFrames(5);
             Assert.False(File.Exists(AssetBundleManager.dllPath));
             Assert.Empty(Directory.GetFiles(AssetBundleManager.tempPath, "*.tmp"));
-            Assert.NotNull(GameObject.Find("Scene1"));
+            Assert.NotNull(GameObject.Find("Main"));
             Assert.DoesNotContain("onRestartGame", _out.ToString());
         }
 
