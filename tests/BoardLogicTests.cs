@@ -188,6 +188,10 @@ namespace Tests
             Assert.Equal("0,3", rainbow.Destination.Row + "," + rainbow.Destination.Column);
             Assert.Equal(ColorType.Rainbow, rainbow.BlockData.ColorType);
             Assert.Equal(0, PowerUps.PowerBarProgress);
+
+            // Once a move: the rainbow's own bursts fill the bar again, but give no second rainbow.
+            Start("RRBB/BBRR/RR.B", powerBar: 1, moves: 9);
+            Assert.Single(Of<CreateEventData>(Place(ColorType.Red, 0, 2)), e => e.CreateType == CreateType.PowerBar);
         }
 
         [Fact]
@@ -240,5 +244,6 @@ namespace Tests
             Start("RB");
             Assert.True(Logic.GoalManager.IsNonSaveableGameOver);
         }
+
     }
 }

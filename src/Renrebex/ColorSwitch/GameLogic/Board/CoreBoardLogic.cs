@@ -223,15 +223,19 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
 
         /// <summary>
         /// Bursts every matching group and settles the board, round after round, until nothing
-        /// matches; then a full power bar turns a block into a rainbow, which may match again.
+        /// matches; then a full power bar turns a block into a rainbow (once a move, in the same
+        /// round), which may match again.
         /// </summary>
         private BoardEvents Resolve() {
+            var powerBarGiven = false;
             for (var round = 1; ; ++round) {
                 var groups = FindBurstGroups();
                 if (groups.Count == 0) {
-                    if (!GivePowerBar()) {
+                    if (powerBarGiven || !GivePowerBar()) {
                         return Events;
                     }
+                    powerBarGiven = true;
+                    --round;
                     continue;
                 }
                 var emptied = new List<PositionIndex>();
