@@ -29,7 +29,7 @@ namespace Tests
                 Calls.Add("co " + Time.frameCount);
                 yield return null;
                 Calls.Add("co " + Time.frameCount);
-                yield return new WaitForSeconds(0.5f);
+                yield return null;
                 Calls.Add("co " + Time.frameCount);
                 yield return StartCoroutine(Nested());
                 Calls.Add("co end " + Time.frameCount);
@@ -73,14 +73,14 @@ namespace Tests
         }
 
         [Fact]
-        public void CoroutineWaitsFramesSecondsAndNestedCoroutines()
+        public void CoroutineWaitsFramesAndNestedCoroutines()
         {
             Probe probe = new GameObject("p").AddComponent<Probe>();
             probe.StartCoroutine(probe.Waits());
-            Engine.RunFrames(40);
+            Engine.RunFrames(10);
             Calls.RemoveAll(c => !c.StartsWith("co") && !c.StartsWith("nested"));
-            // Yielded between frames: resumes in the coming frame 0; 0.5 s later is frame 30.
-            Assert.Equal(new[] { "co 0", "co 0", "co 30", "nested 31", "co end 31" }, Calls);
+            // Yielded between frames: resumes in the coming frame 0; yielded in frame 0: resumes in frame 1.
+            Assert.Equal(new[] { "co 0", "co 0", "co 1", "nested 2", "co end 2" }, Calls);
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace Tests
 
             GameObject actor = new GameObject("gpBlock");
             material = new Material((Shader)null);
-            actor.AddComponent<MeshRenderer>().material = material;
+            actor.AddComponent<Renderer>().material = material;
             sequence.SetActorParameter("gpBlock", actor);
         }
 

@@ -16,7 +16,7 @@ namespace SimpleJSON
 
 		public virtual JSONNode this[string key] { get { return new JSONLazyCreator(this, key); } set { } }
 
-		public virtual string Value { get { return ""; } set { Assign(new JSONData(value)); } }
+		public virtual string Value { get { return ""; } }
 
 		public virtual int Count { get { return 0; } }
 
@@ -34,11 +34,6 @@ namespace SimpleJSON
 
 		public double AsDouble
 		{
-			get
-			{
-				double result;
-				return double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out result) ? result : 0;
-			}
 			set { Assign(new JSONData(value.ToString("R", CultureInfo.InvariantCulture), false)); }
 		}
 

@@ -73,11 +73,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.m_Owner == this)
-                routine.Stop();
-        }
 
         public void StopAllCoroutines()
         {
@@ -94,7 +89,7 @@ namespace UnityEngine
     /// <summary>
     /// A running coroutine. What it yields decides when it goes on: a Coroutine - when that one ends;
     /// an IEnumerator (so a CustomYieldInstruction) - run as a nested coroutine started at once;
-    /// WaitForSeconds - the first frame whose Time.time reaches the end time; an AsyncOperation - the
+    /// an AsyncOperation - the
     /// first later frame in which isDone; null or anything else - the next frame (the coming one when
     /// yielded between frames). Resuming happens in
     /// Engine.RunFrame after Update.
@@ -106,7 +101,6 @@ namespace UnityEngine
         internal bool m_Done;
         Coroutine m_Parent;
         int m_ReadyFrame;
-        float m_ReadyTime;
         AsyncOperation m_Operation;
         bool m_WaitingChild;
 
@@ -120,7 +114,7 @@ namespace UnityEngine
         {
             get
             {
-                return !m_Done && !m_WaitingChild && Time.frameCount >= m_ReadyFrame && Time.time >= m_ReadyTime
+                return !m_Done && !m_WaitingChild && Time.frameCount >= m_ReadyFrame
                     && (m_Operation == null || m_Operation.isDone);
             }
         }
@@ -136,7 +130,6 @@ namespace UnityEngine
             while (!m_Done)
             {
                 m_Operation = null;
-                m_ReadyTime = 0;
                 m_ReadyFrame = Engine.s_InFrame ? Time.frameCount + 1 : Time.frameCount;
                 bool more;
                 try
@@ -179,20 +172,10 @@ namespace UnityEngine
                     m_WaitingChild = true;
                     return;
                 }
-                if (y is WaitForSeconds)
-                {
-                    m_ReadyTime = Time.time + ((WaitForSeconds)y).m_Seconds;
-                }
                 m_Operation = y as AsyncOperation;
                 return;
             }
         }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     /// <summary>Base of waits that a coroutine polls every frame until keepWaiting is false.</summary>
@@ -212,7 +195,6 @@ namespace UnityEngine
     /// </summary>
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone { get; protected internal set; } = true;
-        public float progress { get; protected internal set; } = 1f;
+        public bool isDone { get; } = true;
     }
 }

@@ -65,12 +65,6 @@ namespace UnityEngine
             go.m_DontDestroy = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-
         /// <summary>Live objects of active GameObjects in the scene (prefab templates excluded).</summary>
         public static T[] FindObjectsOfType<T>() where T : Object
         {
@@ -98,21 +92,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)InstantiateCore(original, parent, false, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)InstantiateCore(original, parent, false, worldPositionStays, Vector3.zero, Quaternion.identity);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return (T)InstantiateCore(original, null, true, false, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)InstantiateCore(original, parent, true, false, position, rotation);
         }
 
         /// <summary>A copy of an asset (Material, Sprite...): same fields, new identity.</summary>

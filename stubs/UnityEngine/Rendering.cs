@@ -16,10 +16,9 @@ namespace UnityEngine
     {
         public float orthographicSize = 5f;
         public float nearClipPlane = 0.3f;
-        [SerializeField] float m_Aspect = -1;
 
-        /// <summary>Width over height: the screen's (0.5625) unless set.</summary>
-        public float aspect { get { return m_Aspect > 0 ? m_Aspect : (float)Screen.width / Screen.height; } set { m_Aspect = value; } }
+        /// <summary>Width over height: the screen's (0.5625).</summary>
+        public float aspect { get { return (float)Screen.width / Screen.height; } }
 
         public Vector3 ScreenToWorldPoint(Vector3 p)
         {
@@ -188,10 +187,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class MeshRenderer : Renderer
-    {
-    }
-
     public sealed class Mesh : Object
     {
         public Vector3[] vertices = new Vector3[0];
@@ -224,7 +219,6 @@ namespace UnityEngine
         public uint randomSeed;
         public bool isPlaying { get; private set; }
 
-        public void Play() { isPlaying = gameObject.activeInHierarchy; }
         public void Stop() { isPlaying = false; }
         public void Clear() { }
     }

@@ -8,7 +8,6 @@ namespace UnityEngine
     /// <summary>Alpha and interaction switches for this object and its children.</summary>
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha = 1f;
         public bool interactable = true;
         public bool blocksRaycasts = true;
     }
@@ -101,7 +100,6 @@ namespace UnityEngine.UI
     {
         public enum Constraint
         {
-            Flexible = 0,
             FixedColumnCount = 1,
             FixedRowCount = 2
         }

@@ -38,10 +38,8 @@ namespace UnityEngine
         public Vector2 size { get { return new Vector2(width, height); } }
         public Vector2 center { get { return new Vector2(x + width / 2, y + height / 2); } }
         public Vector2 min { get { return new Vector2(xMin, yMin); } }
-        public Vector2 max { get { return new Vector2(xMax, yMax); } }
         public float xMin { get { return Math.Min(x, x + width); } }
         public float yMin { get { return Math.Min(y, y + height); } }
-        public float xMax { get { return Math.Max(x, x + width); } }
         public float yMax { get { return Math.Max(y, y + height); } }
     }
 
@@ -52,8 +50,8 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-        public Vector3 size { get { return m_Extents * 2; } set { m_Extents = value * 0.5f; } }
+        public Vector3 center { get { return m_Center; } }
+        public Vector3 size { get { return m_Extents * 2; } }
         public Vector3 min { get { return m_Center - m_Extents; } }
         public Vector3 max { get { return m_Center + m_Extents; } }
 
@@ -119,12 +117,10 @@ namespace UnityEngine
         public static float Repeat(float t, float length) { return Clamp(t - Floor(t / length) * length, 0, length); }
     }
 
-    /// <summary>System.Random behind Unity's calls; InitState(seed) makes the sequence repeatable.</summary>
+    /// <summary>System.Random behind Unity's calls.</summary>
     public static class Random
     {
         static System.Random s_Random = new System.Random();
-
-        public static void InitState(int seed) { s_Random = new System.Random(seed); }
 
         /// <summary>min inclusive, max exclusive; min when max is not above min.</summary>
         public static int Range(int min, int max) { return max <= min ? min : min + s_Random.Next(max - min); }

@@ -9,7 +9,6 @@ namespace Renrebex.ColorSwitch.UI {
     [SerializeField] private Image FillImage;
     [SerializeField] private Text  ValueTxt;
 
-    public int Value    { get; private set; }
     public int MaxValue { get; private set; }
 
     /// <summary>
@@ -20,7 +19,6 @@ namespace Renrebex.ColorSwitch.UI {
     }
 
     public void SetProgress(int value, int maxValue) {
-      Value    = value;
       MaxValue = maxValue;
       FillImage.fillAmount = maxValue > 0 ? (float)value / maxValue : 0f;
       if (ValueTxt != null) {

@@ -6,10 +6,7 @@ namespace Renrebex.Devel.O7Debug {
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Field)]
 	public class DebugFieldAttribute : Attribute {
-		public readonly string Label;
-
 		public DebugFieldAttribute(string label) {
-			this.Label = label;
 		}
 	}
 }

@@ -17,10 +17,7 @@ namespace TorraNex.Platform.Primitives {
     {
         public ObjectClassAttribute(String className)
         {
-            ClassName = className;
         }
-
-        public String ClassName { get; private set; }
     }
 
     /// <summary>
@@ -31,10 +28,7 @@ namespace TorraNex.Platform.Primitives {
     {
         public ObjectPropertyAttribute(TorraNexProperty.PropertyAttribute attributes)
         {
-            Attributes = attributes;
         }
-
-        public TorraNexProperty.PropertyAttribute Attributes { get; private set; }
     }
 
     public static class TorraNexProperty
@@ -45,7 +39,6 @@ namespace TorraNex.Platform.Primitives {
         [Flags]
         public enum PropertyAttribute
         {
-            None = 0,
             Preload = 1
         }
     }

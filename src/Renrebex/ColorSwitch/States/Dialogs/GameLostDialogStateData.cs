@@ -10,12 +10,10 @@ namespace Renrebex.ColorSwitch.States.Dialogs {
 	/// </summary>
 	public class GameLostDialogStateData {
 		public readonly GameData GameData;
-		public readonly LevelTreeSceneStateControllerData SceneData;
 		public readonly List<GoalType> FailedGoals;
 
 		public GameLostDialogStateData(GameData gameData, LevelTreeSceneStateControllerData sceneData, List<GoalType> failedGoals) {
 			this.GameData = gameData;
-			this.SceneData = sceneData;
 			this.FailedGoals = failedGoals;
 		}
 	}

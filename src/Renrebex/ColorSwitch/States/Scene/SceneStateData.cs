@@ -25,12 +25,10 @@ namespace Renrebex.ColorSwitch.States.Scene {
 	public class LevelTreeSceneStateControllerData {
 		public readonly CompleteLevelInfo LevelInfo;
 		public readonly bool IsCurrentLevel;
-		public readonly GameManager GameManager;
 
 		public LevelTreeSceneStateControllerData(CompleteLevelInfo levelInfo, bool isCurrentLevel, GameManager gameManager) {
 			this.LevelInfo = levelInfo;
 			this.IsCurrentLevel = isCurrentLevel;
-			this.GameManager = gameManager;
 		}
 	}
 

@@ -96,11 +96,6 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
     /// </summary>
     public class ColorBlockController : BoxableBlockController
     {
-        public override bool HasColor
-        {
-            get { return true; }
-        }
-
         /// <summary>
         /// The colour remover flies onto the block, which then disappears. A block already hit is
         /// left alone, so a removal's fly-in event and clear event do not clash.
