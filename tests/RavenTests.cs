@@ -128,26 +128,36 @@ namespace Tests
         }
 
         [Fact]
-        public void BookmarkStartsThereAndSkipsEarlierEvents()
+        public void BookmarkPlaysItsSectionAndSkipsEarlierEvents()
         {
             RavenBookmarkTrack bookmarks = track.gameObject.AddComponent<RavenBookmarkTrack>();
-            bookmarks.Events.Add(new RavenEvent { m_StartTime = 1, m_BookmarkName = "MORPH_OUT" });
+            bookmarks.Events.Add(new RavenEvent { m_StartTime = 0, m_BookmarkName = "Show" });
+            bookmarks.Events.Add(new RavenEvent { m_StartTime = 0.5, m_BookmarkName = "Hide" });
             sequence.Tracks.Add(bookmarks);
-            AddFloat(track, 0, 1, 5, 6).m_TargetMaterialPropertyId = EarlyId;
-            AddFloat(track, 1, 0.5, 10, 20);
+            AddFloat(track, 0, 0.4, 5, 6).m_TargetMaterialPropertyId = EarlyId;
+            AddFloat(track, 0, 1, 1, 0);
 
-            sequence.Play("MORPH_OUT");
-            Engine.RunFrame();
-            Assert.InRange(material.GetFloat(ValueId), 10f, 10.5f);
-            Assert.Equal(0f, material.GetFloat(EarlyId));
-            Engine.RunFrames(29);
-            Assert.Equal(20f, material.GetFloat(ValueId));
+            // A section runs from its bookmark to the next one, then ends once.
+            sequence.Play("Show");
+            Engine.RunFrames(60);
+            Assert.Equal(0.5f, material.GetFloat(ValueId));
+            Assert.False(sequence.Playing);
             Assert.Equal(1, ends);
 
-            // An unknown bookmark plays from the start.
+            // The last section jumps to the end at once and skips the events before it.
+            material.SetFloat(EarlyId, 0);
+            sequence.Play("Hide", true);
+            Assert.Equal(0f, material.GetFloat(ValueId));
+            Assert.Equal(0f, material.GetFloat(EarlyId));
+            Assert.Equal(2, ends);
+
+            // An unknown bookmark plays the whole sequence from the start.
             sequence.Play("NO_DELAY");
             Engine.RunFrame();
             Assert.InRange(material.GetFloat(EarlyId), 5f, 5.1f);
+            Engine.RunFrames(60);
+            Assert.Equal(0f, material.GetFloat(ValueId));
+            Assert.Equal(3, ends);
         }
 
         [Fact]

@@ -5,9 +5,10 @@ using UnityEngine;
 
 namespace Bradalia.Raven {
     /// <summary>
-    /// Plays its tracks' events over game time, advancing by Time.deltaTime each Update. Starts
-    /// from the beginning or from a bookmark; when the playhead reaches Duration the sequence
-    /// either restarts from the same start point (Loop) or stops and runs e_OnEndDelegate once.
+    /// Plays its tracks' events over game time, advancing by Time.deltaTime each Update. Plays
+    /// from the beginning to Duration, or a bookmark's section: from the bookmark to the next
+    /// bookmark (or Duration). When the playhead reaches the end the sequence either restarts
+    /// from the same start point (Loop) or stops and runs e_OnEndDelegate once.
     /// </summary>
     [ObjectClass("Bradalia::Raven::RavenSequence")]
     public class RavenSequence : RavenComponent
@@ -35,6 +36,8 @@ namespace Bradalia.Raven {
         private readonly HashSet<RavenEvent> m_FinishedEvents = new HashSet<RavenEvent>();
 
         private Double m_StartTime;
+
+        private Double m_EndTime;
 
         private Double m_Time;
 
@@ -93,7 +96,7 @@ namespace Bradalia.Raven {
         {
             if (restart || !m_Playing)
             {
-                Begin(0);
+                Begin(0, Double.PositiveInfinity);
             }
             if (instant)
             {
@@ -102,12 +105,17 @@ namespace Bradalia.Raven {
         }
 
         /// <summary>
-        /// Starts from the named bookmark; events that end before it are skipped. A name no
-        /// bookmark track holds starts from the beginning.
+        /// Plays the named bookmark's section, from the bookmark to the next bookmark of the
+        /// sequence, or to Duration after the last one; events that end before the bookmark or
+        /// start at the section's end are skipped. With instant it jumps to the section's end at
+        /// once. A name no bookmark track holds plays the whole sequence from the beginning.
         /// </summary>
         public void Play(String bookmark, Boolean instant = false)
         {
             Double startTime = 0;
+            Double endTime = Double.PositiveInfinity;
+            Boolean found = false;
+            List<Double> bookmarkTimes = new List<Double>();
             foreach (RavenTrack track in m_Tracks)
             {
                 if (!(track is RavenBookmarkTrack))
@@ -115,12 +123,22 @@ namespace Bradalia.Raven {
 
                 foreach (RavenEvent ravenEvent in track.Events)
                 {
+                    bookmarkTimes.Add(ravenEvent.m_StartTime);
                     if (ravenEvent.m_BookmarkName == bookmark)
+                    {
                         startTime = ravenEvent.m_StartTime;
+                        found = true;
+                    }
                 }
             }
 
-            Begin(startTime);
+            foreach (Double bookmarkTime in bookmarkTimes)
+            {
+                if (found && bookmarkTime > startTime)
+                    endTime = Math.Min(endTime, bookmarkTime);
+            }
+
+            Begin(startTime, endTime);
             if (instant)
             {
                 JumpToEnd();
@@ -135,9 +153,10 @@ namespace Bradalia.Raven {
             m_Playing = false;
         }
 
-        private void Begin(Double startTime)
+        private void Begin(Double startTime, Double endTime)
         {
             m_StartTime = startTime;
+            m_EndTime = endTime;
             m_Time = startTime;
             m_EnteredEvents.Clear();
             m_FinishedEvents.Clear();
@@ -146,7 +165,7 @@ namespace Bradalia.Raven {
 
         private void JumpToEnd()
         {
-            m_Time = Duration;
+            m_Time = Math.Min(Duration, m_EndTime);
             Evaluate();
             End();
         }
@@ -166,17 +185,17 @@ namespace Bradalia.Raven {
             if (!m_Playing)
                 return;
 
-            Double duration = Duration;
-            m_Time = Math.Min(m_Time + Time.deltaTime, duration);
+            Double end = Math.Min(Duration, m_EndTime);
+            m_Time = Math.Min(m_Time + Time.deltaTime, end);
             Evaluate();
 
             // An event handler may have stopped or restarted the sequence meanwhile.
-            if (!m_Playing || m_Time < duration)
+            if (!m_Playing || m_Time < end)
                 return;
 
             if (m_Loop)
             {
-                Begin(m_StartTime);
+                Begin(m_StartTime, m_EndTime);
             }
             else
             {
@@ -187,7 +206,8 @@ namespace Bradalia.Raven {
         /// <summary>
         /// Drives every event of the enabled tracks that the playhead has reached and not yet
         /// finished: OnEnter the first time, then OnProcess with the progress through the event
-        /// for each target. Events lying wholly before the start point are left alone.
+        /// for each target. Events lying wholly before the start point, or starting at or after the
+        /// end of a bookmark's section, are left alone.
         /// </summary>
         private void Evaluate()
         {
@@ -202,6 +222,8 @@ namespace Bradalia.Raven {
                     if (component == null || m_Time < ravenEvent.m_StartTime || m_FinishedEvents.Contains(ravenEvent))
                         continue;
                     if (ravenEvent.m_StartTime < m_StartTime && ravenEvent.EndTime <= m_StartTime)
+                        continue;
+                    if (ravenEvent.m_StartTime >= m_EndTime)
                         continue;
 
                     if (m_EnteredEvents.Add(ravenEvent))
