@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Renrebex.ColorSwitch;
 using Renrebex.ColorSwitch.GameLogic;
 using Renrebex.ColorSwitch.GameLogic.Board;
+using Renrebex.Logic;
 using SG;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -50,7 +52,9 @@ namespace Tests
             Program.RegisterScenes();
             SceneManager.LoadScene(0);
             Engine.RunFrames(112);
-            Program.Find("Game/UI/Bottom/Menu").GetComponent<Button>().onClick.Invoke();
+            Button menu = Program.Find("Game/UI/Bottom/Menu").GetComponent<Button>();
+            GameObject redPoint = Program.Find("Game/UI/Bottom/Menu/RedPoint").gameObject;
+            menu.onClick.Invoke();
             Engine.RunFrames(2);
             GameObject panel = Program.Find("Canvas/AchievementPanel").gameObject;
             Transform content = panel.transform.Find("ScrollView/Content");
@@ -78,8 +82,20 @@ namespace Tests
             Assert.Equal("2500/10000", item.numText.text);
             Assert.Same(sprites[0], item.transform.Find("GetButton").GetComponent<Image>().sprite);
             Assert.True(panel.activeSelf);
+            Assert.True(redPoint.activeSelf);
             Claim(item);
             Assert.False(panel.activeSelf);
+            Assert.False(redPoint.activeSelf);
+
+            // Opened again, the rows read the save data as it is now.
+            foreach (LevelStatsData stats in Manager<Main>.Instance.LevelStatsManager.AllLevelStats)
+                stats.HighScore = 10000;
+            menu.onClick.Invoke();
+            item = content.Find("Cell 2").GetComponent<AchievementItem>();
+            Assert.Equal("10000/10000", item.numText.text);
+            Claim(item);
+            Assert.True(panel.activeSelf);
+            Assert.Same(sprites[2], item.transform.Find("GetButton").GetComponent<Image>().sprite);
         }
 
         // A tap on the row's claim button, as the Player's click does.
