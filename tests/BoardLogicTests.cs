@@ -135,7 +135,8 @@ namespace Tests
 
         [Fact]
         public void BlocksFallDownTheirColumnAndTheTrashDropsInFromAbove() {
-            Start("B../Y../RR.", trash: "\"Blue\":1");
+            // Column 3 has no emptied cell, so its block stays above the gap.
+            Start("B.../Y..Y/RR..", trash: "\"Blue\":1");
             var events = Place(ColorType.Red, 0, 2);
             Assert.Equal("0,0 0,1 0,2", Cells(Of<BurstEventData>(events)));
             Assert.Equal("1,0>0,0 2,0>1,0", Moves(Of<MoveEventData>(events).Where(e => !(e is CreateEventData))));

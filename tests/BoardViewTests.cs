@@ -1,12 +1,14 @@
 using System;
 using System.IO;
 using System.Reflection;
+using Bradalia.Raven;
 using Raven2dColorSwitch;
 using Renrebex.ColorSwitch.GameLogic;
 using Renrebex.ColorSwitch.GameLogic.Block.Controllers;
 using Renrebex.ColorSwitch.GameLogic.Block.Data;
 using Renrebex.ColorSwitch.GameLogic.Board;
 using Renrebex.ColorSwitch.States.Scene;
+using Renrebex.ColorSwitch.UI;
 using Renrebex.Logic;
 using Renrebex.UI;
 using UnityEngine;
@@ -18,7 +20,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Scene 1 as the Player builds it, entered through the boot screen, with level 1 started; an engine exception fails the test.
+    /// Scene 1 as the Player builds it, entered through the boot screen, with level 1 started and run until its blocks are on
+    /// the board and the tutorial shows; an engine exception fails the test.
     /// </summary>
     [Collection("Engine")]
     public class BoardViewTests : IDisposable
@@ -36,7 +39,9 @@ namespace Tests
             SceneManager.LoadScene(0);
             Engine.RunFrames(112);
             Program.Find("Canvas/PreGame/Start").GetComponent<Button>().onClick.Invoke();
-            Engine.RunFrames(120);
+            for (var frame = 0; frame < 600 && !Program.Find("Canvas/Play/Tutorial").gameObject.activeSelf; frame++) {
+                Engine.RunFrame();
+            }
         }
 
         public void Dispose() {
@@ -88,6 +93,11 @@ namespace Tests
             Engine.RunFrame();
             Assert.Equal("4/10", TextOf("Bottom/PowerBar/Bar/Value"));
             Assert.Equal("[B]", TextOf("Bottom/Bucket/Next"));
+            // The drained bar shows the data's progress again when it differs.
+            PowerBarUiController.Instance.PlayPowerBarDrainAnimation();
+            Assert.Equal("0/10", TextOf("Bottom/PowerBar/Bar/Value"));
+            Engine.RunFrame();
+            Assert.Equal("4/10", TextOf("Bottom/PowerBar/Bar/Value"));
 
             var button = UI("Bottom/ColorRemoverSlot/ColorRemover");
             button.GetComponent<Button>().onClick.Invoke();
@@ -98,6 +108,22 @@ namespace Tests
             button.GetComponent<Button>().onClick.Invoke();
             Assert.True(GameUiController.Instance.HoverBlockController.IsHoverEnabled);
             Assert.Equal(UI("Bottom/ColorRemoverSlot"), button.parent);
+        }
+
+        [Fact]
+        public void TheTutorialHintsTheBucketBlocksGoodChanceUntilABlockIsPlaced() {
+            var board = GameManager.Instance.Board;
+            var bursting = new[] { new PositionIndex(1, 1), new PositionIndex(1, 3), new PositionIndex(0, 2) };
+            foreach (var position in bursting) {
+                Assert.True(board.GetBlockController(position, BoardLayer.Board).IsBlockHinting);
+            }
+            Assert.False(board.GetBlockController(new PositionIndex(0, 0), BoardLayer.Board).IsBlockHinting);
+            Assert.True(UI("Bottom/Bucket/BucketHintSequence").GetComponent<RavenSequence>().Playing);
+
+            Assert.True(GameManager.Instance.PlaceBlock(new PositionIndex(2, 3)));
+            foreach (var position in bursting) {
+                Assert.False(board.GetBlockController(position, BoardLayer.Board).IsBlockHinting);
+            }
         }
 
         [Fact]

@@ -78,12 +78,14 @@ namespace Tests
             Engine.RunFrames(90);
         }
 
-        /// <summary>Spends the moves on free cells from the top row down (a rejected cell costs no move).</summary>
+        /// <summary>Spends the moves on free cells from the top row down (a rejected cell costs no move, only its shake).</summary>
         void RunOutOfMoves()
         {
             for (int cell = 0; Game.ScoreManager.CanMakeMove; cell++)
-                if (Game.PlaceBlock(new PositionIndex(3 - cell / 5 % 4, cell % 5)))
-                    Engine.RunFrames(90);
+            {
+                Game.PlaceBlock(new PositionIndex(3 - cell / 5 % 4, cell % 5));
+                Engine.RunFrames(90);
+            }
         }
 
         string[] Analytics(string eventId)

@@ -48,11 +48,12 @@ namespace Renrebex.ColorSwitch.UI {
     }
 
     /// <summary>
-    /// The full bar empties into the block it gives; the data's progress shows again from its
-    /// next change.
+    /// The full bar empties into the block it gives; the data's progress shows again as soon as
+    /// it differs from the emptied bar.
     /// </summary>
     public void PlayPowerBarDrainAnimation() {
       ProgressBar.Reset(0);
+      ShownProgress = 0;
     }
 
     private void Update() {

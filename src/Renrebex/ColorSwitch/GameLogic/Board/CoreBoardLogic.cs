@@ -327,6 +327,9 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
                 }
                 for (var column = 0; column < Level.Columns; ++column) {
                     var cells = ColumnCells(column);
+                    if (!cells.Any(emptied.Contains)) {
+                        continue;
+                    }
                     var kept = cells.Where(p => !emptied.Contains(p) && At(Blocks, p) != null).Select(p => At(Blocks, p)).ToList();
                     var stackHeight = kept.Count;
                     for (var i = cells.Count(emptied.Contains); i > 0; --i) {

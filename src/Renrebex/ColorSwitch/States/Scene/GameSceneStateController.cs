@@ -13,7 +13,8 @@ namespace Renrebex.ColorSwitch.States.Scene {
 	/// Play of a level. Placed blocks' events go to the board; once the board is idle after a
 	/// move, reached goals win the level and a move count of zero ends it. The outcome triggers
 	/// open the dialogs. The quit button leaves the level: with no move made the level is set up
-	/// again, otherwise it counts as lost.
+	/// again, otherwise it counts as lost. The tutorial hears that the game started once the
+	/// level's first events have played and its blocks are on the board.
 	/// </summary>
 	public class GameSceneStateController : SceneStateBehaviour {
 		[SerializeField]
@@ -22,6 +23,7 @@ namespace Renrebex.ColorSwitch.States.Scene {
 		// Booster events, handed to the board once the level's first events have played.
 		private BoardEvents pendingBoardEvents;
 		private bool awaitingIdle;
+		private bool awaitingStart;
 
 		private void Awake() {
 			this.QuitButton.onClick.AddListener(this.OnQuitClicked);
@@ -37,7 +39,7 @@ namespace Renrebex.ColorSwitch.States.Scene {
 			GameManager game = GameManager.Instance;
 			game.ShuffleBucket();
 			game.ShowBottomPanel(true);
-			Manager<TutorialManager>.Instance.OnTutorialTrigger(TutorialTriggerTypeEnum.OnGameStarted, game.GameData);
+			this.awaitingStart = true;
 		}
 
 		public override void OnExit() {
@@ -84,6 +86,11 @@ namespace Renrebex.ColorSwitch.States.Scene {
 				this.pendingBoardEvents = null;
 				this.awaitingIdle = true;
 				return;
+			}
+
+			if (this.awaitingStart) {
+				this.awaitingStart = false;
+				Manager<TutorialManager>.Instance.OnTutorialTrigger(TutorialTriggerTypeEnum.OnGameStarted, game.GameData);
 			}
 
 			if (!this.awaitingIdle) {
