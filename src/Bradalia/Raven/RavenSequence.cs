@@ -83,6 +83,14 @@ namespace Bradalia.Raven {
             }
         }
 
+        /// <summary>
+        /// Where the current play ends: the bookmark section's end, or Duration.
+        /// </summary>
+        private Double PlayEnd
+        {
+            get { return Math.Min(Duration, m_EndTime); }
+        }
+
         #endregion
 
         #region Playback
@@ -132,10 +140,13 @@ namespace Bradalia.Raven {
                 }
             }
 
-            foreach (Double bookmarkTime in bookmarkTimes)
+            if (found)
             {
-                if (found && bookmarkTime > startTime)
-                    endTime = Math.Min(endTime, bookmarkTime);
+                foreach (Double bookmarkTime in bookmarkTimes)
+                {
+                    if (bookmarkTime > startTime)
+                        endTime = Math.Min(endTime, bookmarkTime);
+                }
             }
 
             Begin(startTime, endTime);
@@ -165,7 +176,7 @@ namespace Bradalia.Raven {
 
         private void JumpToEnd()
         {
-            m_Time = Math.Min(Duration, m_EndTime);
+            m_Time = PlayEnd;
             Evaluate();
             End();
         }
@@ -185,7 +196,7 @@ namespace Bradalia.Raven {
             if (!m_Playing)
                 return;
 
-            Double end = Math.Min(Duration, m_EndTime);
+            Double end = PlayEnd;
             m_Time = Math.Min(m_Time + Time.deltaTime, end);
             Evaluate();
 
