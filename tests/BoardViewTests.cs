@@ -87,17 +87,27 @@ namespace Tests
             var panel = GameUiController.Instance.BottomPanelController;
             Assert.Equal("[Y]", TextOf("Bottom/Bucket/Next"));
             Assert.Equal("1", TextOf("Bottom/BombSlot/Bomb/Uses"));
-            panel.UpdatePowerBarProgress(PowerUpType.Rainbow, 4, 10);
+            var powerUps = GameManager.Instance.PowerUpManager;
+            powerUps.OnPowerBarProgressUiUpdateCallback(4);
             panel.UpdateBucketBlock(new BucketData(new GameBlockData(BlockType.Color, null, 0, 0, ColorType.Blue)));
             panel.UpdateView();
             Engine.RunFrame();
             Assert.Equal("4/10", TextOf("Bottom/PowerBar/Bar/Value"));
             Assert.Equal("[B]", TextOf("Bottom/Bucket/Next"));
-            // The drained bar shows the data's progress again when it differs.
+            // An exact fill shows full, then the drained bar shows nothing carried past it.
+            powerUps.OnPowerBarProgressUiUpdateCallback(6);
+            Engine.RunFrame();
+            Assert.Equal("10/10", TextOf("Bottom/PowerBar/Bar/Value"));
             PowerBarUiController.Instance.PlayPowerBarDrainAnimation();
             Assert.Equal("0/10", TextOf("Bottom/PowerBar/Bar/Value"));
             Engine.RunFrame();
-            Assert.Equal("4/10", TextOf("Bottom/PowerBar/Bar/Value"));
+            Assert.Equal("0/10", TextOf("Bottom/PowerBar/Bar/Value"));
+            // A burst that crosses the full bar carries its rest past the drain.
+            powerUps.OnPowerBarProgressUiUpdateCallback(9);
+            powerUps.OnPowerBarProgressUiUpdateCallback(2);
+            PowerBarUiController.Instance.PlayPowerBarDrainAnimation();
+            Engine.RunFrame();
+            Assert.Equal("1/10", TextOf("Bottom/PowerBar/Bar/Value"));
 
             var button = UI("Bottom/ColorRemoverSlot/ColorRemover");
             button.GetComponent<Button>().onClick.Invoke();

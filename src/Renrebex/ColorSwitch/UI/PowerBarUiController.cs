@@ -1,3 +1,4 @@
+using Renrebex.ColorSwitch.GameLogic.Board;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -48,12 +49,13 @@ namespace Renrebex.ColorSwitch.UI {
     }
 
     /// <summary>
-    /// The full bar empties into the block it gives; the data's progress shows again as soon as
-    /// it differs from the emptied bar.
+    /// The full bar empties into the block it gives; the power-up manager publishes the progress
+    /// carried past the full bar, which shows as soon as it differs from the emptied bar.
     /// </summary>
     public void PlayPowerBarDrainAnimation() {
       ProgressBar.Reset(0);
       ShownProgress = 0;
+      GameManager.Instance.PowerUpManager.OnPowerBarProgressUiUpdateCallback(0);
     }
 
     private void Update() {

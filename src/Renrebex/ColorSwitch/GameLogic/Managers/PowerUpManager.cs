@@ -85,7 +85,8 @@ namespace Renrebex.ColorSwitch.GameLogic.Managers
         }
 
         /// <summary>
-        /// Called as bursts are shown: the bar shows full when it fills, then carries the rest.
+        /// Called as bursts are shown: the bar shows full when it fills, then carries the rest,
+        /// which a call with no points shows once the full bar has drained.
         /// </summary>
         public void OnPowerBarProgressUiUpdateCallback(int points) {
             PowerBarUiProgress += points;
