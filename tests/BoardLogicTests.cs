@@ -190,9 +190,10 @@ namespace Tests
             Assert.Equal(ColorType.Rainbow, rainbow.BlockData.ColorType);
             Assert.Equal(0, PowerUps.PowerBarProgress);
 
-            // Once a move: the rainbow's own bursts fill the bar again, but give no second rainbow.
-            Start("RRBB/BBRR/RR.B", powerBar: 1, moves: 9);
-            Assert.Single(Of<CreateEventData>(Place(ColorType.Red, 0, 2)), e => e.CreateType == CreateType.PowerBar);
+            // The rainbow's own bursts fill the bar again, and each full bar gives its rainbow.
+            Start("RRBB/BBRR/RR.B", powerBar: 3, moves: 9);
+            Assert.True(Of<CreateEventData>(Place(ColorType.Red, 0, 2)).Count(e => e.CreateType == CreateType.PowerBar) > 1);
+            Assert.False(PowerUps.IsPowerBarFull);
         }
 
         [Fact]

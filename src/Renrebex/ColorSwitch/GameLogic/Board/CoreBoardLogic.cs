@@ -223,18 +223,16 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
 
         /// <summary>
         /// Bursts every matching group and settles the board, round after round, until nothing
-        /// matches; then a full power bar turns a block into a rainbow (once a move, in the same
-        /// round), which may match again.
+        /// matches; then a full power bar turns a block into a rainbow (in the same round), which
+        /// may match again and fill the bar for the next one.
         /// </summary>
         private BoardEvents Resolve() {
-            var powerBarGiven = false;
             for (var round = 1; ; ++round) {
                 var groups = FindBurstGroups();
                 if (groups.Count == 0) {
-                    if (powerBarGiven || !GivePowerBar()) {
+                    if (!GivePowerBar()) {
                         return Events;
                     }
-                    powerBarGiven = true;
                     --round;
                     continue;
                 }
