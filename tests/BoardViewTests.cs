@@ -106,7 +106,6 @@ namespace Tests
             powerUps.OnPowerBarProgressUiUpdateCallback(9);
             powerUps.OnPowerBarProgressUiUpdateCallback(2);
             PowerBarUiController.Instance.PlayPowerBarDrainAnimation();
-            Engine.RunFrame();
             Assert.Equal("1/10", TextOf("Bottom/PowerBar/Bar/Value"));
 
             var button = UI("Bottom/ColorRemoverSlot/ColorRemover");

@@ -50,12 +50,13 @@ namespace Renrebex.ColorSwitch.UI {
 
     /// <summary>
     /// The full bar empties into the block it gives; the power-up manager publishes the progress
-    /// carried past the full bar, which shows as soon as it differs from the emptied bar.
+    /// carried past the full bar, which the bar shows at once.
     /// </summary>
     public void PlayPowerBarDrainAnimation() {
       ProgressBar.Reset(0);
       ShownProgress = 0;
       GameManager.Instance.PowerUpManager.OnPowerBarProgressUiUpdateCallback(0);
+      Update();
     }
 
     private void Update() {
