@@ -53,8 +53,6 @@ namespace Renrebex.ColorSwitch.UI {
     /// carried past the full bar, which the bar shows at once.
     /// </summary>
     public void PlayPowerBarDrainAnimation() {
-      ProgressBar.Reset(0);
-      ShownProgress = 0;
       GameManager.Instance.PowerUpManager.OnPowerBarProgressUiUpdateCallback(0);
       Update();
     }
