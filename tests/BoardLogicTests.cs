@@ -190,9 +190,13 @@ namespace Tests
             Assert.Equal(ColorType.Rainbow, rainbow.BlockData.ColorType);
             Assert.Equal(0, PowerUps.PowerBarProgress);
 
-            // The rainbow's own bursts fill the bar again, and each full bar gives its rainbow.
-            Start("RRBB/BBRR/RR.B", powerBar: 3, moves: 9);
-            Assert.True(Of<CreateEventData>(Place(ColorType.Red, 0, 2)).Count(e => e.CreateType == CreateType.PowerBar) > 1);
+            // The rainbow's own bursts start a new combo and fill the bar again, and each full bar
+            // gives its rainbow.
+            Start("R.R/BRR/R..", powerBar: 3, moves: 9);
+            events = Place(ColorType.Red, 0, 2);
+            Assert.Equal(2, Of<CreateEventData>(events).Count(e => e.CreateType == CreateType.PowerBar));
+            var landed = Of<CreateEventData>(events).First(e => e.CreateType == CreateType.PowerBar).EventTime;
+            Assert.False(Of<BurstEventData>(events).First(b => b.EventTime > landed).IsBurstType(BurstType.ComboBurst));
             Assert.False(PowerUps.IsPowerBarFull);
         }
 

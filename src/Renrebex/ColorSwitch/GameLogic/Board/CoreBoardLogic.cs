@@ -223,8 +223,8 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
 
         /// <summary>
         /// Bursts every matching group and settles the board, round after round, until nothing
-        /// matches; then a full power bar turns a block into a rainbow (in the same round), which
-        /// may match again and fill the bar for the next one.
+        /// matches; then a full power bar turns a block into a rainbow, whose matches start a new
+        /// combo at round 1 and may fill the bar for the next one.
         /// </summary>
         private BoardEvents Resolve() {
             for (var round = 1; ; ++round) {
@@ -233,7 +233,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
                     if (!GivePowerBar()) {
                         return Events;
                     }
-                    --round;
+                    round = 0;
                     continue;
                 }
                 var emptied = new List<PositionIndex>();
