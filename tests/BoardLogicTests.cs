@@ -190,14 +190,15 @@ namespace Tests
             Assert.Equal(ColorType.Rainbow, rainbow.BlockData.ColorType);
             Assert.Equal(0, PowerUps.PowerBarProgress);
 
-            // The rainbow's own bursts start a new combo and fill the bar again, and each full bar
-            // gives its rainbow.
-            Start("R.R/BRR/R..", powerBar: 3, moves: 9);
+            // Each full bar gives its rainbow once the board rests, and the rainbows burst with the
+            // next move's matches, so the move adds no points past them.
+            Start("R.R/BRR/R..", powerBar: 2, moves: 9);
             events = Place(ColorType.Red, 0, 2);
-            Assert.Equal(2, Of<CreateEventData>(events).Count(e => e.CreateType == CreateType.PowerBar));
-            var landed = Of<CreateEventData>(events).First(e => e.CreateType == CreateType.PowerBar).EventTime;
-            Assert.False(Of<BurstEventData>(events).First(b => b.EventTime > landed).IsBurstType(BurstType.ComboBurst));
+            var rainbows = Of<CreateEventData>(events).Where(e => e.CreateType == CreateType.PowerBar).ToList();
+            Assert.Equal(2, rainbows.Count);
+            Assert.DoesNotContain(Of<BurstEventData>(events), b => b.EventTime >= rainbows[0].EventTime);
             Assert.False(PowerUps.IsPowerBarFull);
+            Assert.Contains(Of<BurstEventData>(Place(ColorType.Blue, 0, 1)), b => b.ColorType == ColorType.Rainbow);
         }
 
         [Fact]

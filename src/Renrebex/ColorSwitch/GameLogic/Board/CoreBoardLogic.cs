@@ -223,18 +223,16 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
 
         /// <summary>
         /// Bursts every matching group and settles the board, round after round, until nothing
-        /// matches; then a full power bar turns a block into a rainbow, whose matches start a new
-        /// combo at round 1 and may fill the bar for the next one.
+        /// matches; then each full power bar turns a block into a rainbow, which bursts with the
+        /// next move's matches.
         /// </summary>
         private BoardEvents Resolve() {
             for (var round = 1; ; ++round) {
                 var groups = FindBurstGroups();
                 if (groups.Count == 0) {
-                    if (!GivePowerBar()) {
-                        return Events;
+                    while (GivePowerBar()) {
                     }
-                    round = 0;
-                    continue;
+                    return Events;
                 }
                 var emptied = new List<PositionIndex>();
                 var combo = round > 1 ? BurstType.ComboBurst : BurstType.None;
