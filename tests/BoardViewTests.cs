@@ -107,6 +107,10 @@ namespace Tests
             powerUps.OnPowerBarProgressUiUpdateCallback(2);
             PowerBarUiController.Instance.PlayPowerBarDrainAnimation();
             Assert.Equal("1/10", TextOf("Bottom/PowerBar/Bar/Value"));
+            // From then on the bar shows the data as it changes.
+            powerUps.OnPowerBarProgressUiUpdateCallback(3);
+            Engine.RunFrame();
+            Assert.Equal("4/10", TextOf("Bottom/PowerBar/Bar/Value"));
 
             var button = UI("Bottom/ColorRemoverSlot/ColorRemover");
             button.GetComponent<Button>().onClick.Invoke();
