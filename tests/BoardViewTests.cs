@@ -7,6 +7,7 @@ using Renrebex.ColorSwitch.GameLogic;
 using Renrebex.ColorSwitch.GameLogic.Block.Controllers;
 using Renrebex.ColorSwitch.GameLogic.Block.Data;
 using Renrebex.ColorSwitch.GameLogic.Board;
+using Renrebex.ColorSwitch.GameLogic.Board.Events;
 using Renrebex.ColorSwitch.States.Scene;
 using Renrebex.ColorSwitch.UI;
 using Renrebex.Logic;
@@ -175,6 +176,30 @@ namespace Tests
                 }
             }
             Assert.Equal(shown, game.Board.GetComponentsInChildren<AbstractBlockController>().Length);
+        }
+
+        [Fact]
+        public void ABlockBurstingUnderAPowerBarFlyInBurstsTheIncomingRainbowInItsPlace() {
+            var board = GameManager.Instance.Board;
+            var index = new PositionIndex(0, 0);
+            var target = board.GetBlockController(index, BoardLayer.Board);
+            var events = new BoardEvents();
+            events.Events.Add(new CreateEventData { CreateType = CreateType.PowerBar, Destination = index,
+                BlockData = new GameBlockData(BlockType.Color, index, 0, 0, ColorType.Rainbow) });
+            events.Events.Add(new BurstEventData { Index = index, BlockType = BlockType.Color, ColorType = ColorType.Rainbow, Duration = 0.1f });
+            board.HandleBoardEvents(events);
+            Engine.RunFrame();
+            Assert.Null(target.FlyInComingBlock);
+            Assert.Equal(ColorType.Rainbow, board.GetBlockController(index, BoardLayer.Board).Data.ColorType);
+        }
+
+        [Fact]
+        public void QuittingWhileAPlacementPlaysCountsOnlyThatMove() {
+            Assert.True(GameManager.Instance.PlaceBlock(new PositionIndex(2, 3)));
+            Assert.True(GameManager.Instance.Board.AnimationInProgress);
+            Program.Find("Canvas/Play/Quit").GetComponent<Button>().onClick.Invoke();
+            Engine.RunFrame();
+            Assert.Equal("19", TextOf("Top/Moves"));
         }
     }
 }

@@ -150,6 +150,31 @@ namespace Tests
         }
 
         [Fact]
+        public void Update_RemoteManifestMissing_FailsIntoGameWithoutAsking()
+        {
+            File.Delete(Path.Combine(Serve("1.1.0"), "StreamingAssets"));
+            Boot();
+            Click("Update_Error/btn_retry");
+            Engine.RunFrames(5);
+            Assert.Contains("RemoteManifestConnectError", _err.ToString());
+            Assert.NotNull(GameObject.Find("Main"));
+        }
+
+        [Fact]
+        public void Download_DiskFull_StopsWithAnError()
+        {
+            string body = Path.Combine(_root, "body");
+            Directory.CreateDirectory(_root);
+            File.WriteAllBytes(body, new byte[40000]);
+            int received = 0;
+            UnityEngine.Experimental.Networking.UnityWebRequest request = new UnityEngine.Experimental.Networking.UnityWebRequest("file://" + body, "GET");
+            request.downloadHandler = new MDownloadHandler("/dev/full", n => received += n);
+            request.Send();
+            Assert.True(request.isError);
+            Assert.Equal(0, received);
+        }
+
+        [Fact]
         public void Update_MajorVersion_AsksForNewPackage()
         {
             Serve("2.0.0");
@@ -219,6 +244,12 @@ namespace Tests
             abm.UnloadUnusedABundle();
             Assert.Null(abm.LoadResource<TextAsset>("texture/common", "common"));
             Assert.True(first == null);
+
+            // A bundle that LoadDynamicABundles loaded and nothing looked up goes at the next release.
+            abm.LoadDynamicABundles(new List<string> { "texture/signin" }, ok => Assert.True(ok));
+            Engine.RunFrames(2);
+            abm.UnloadUnusedABundle();
+            Assert.Null(abm.LoadResource<TextAsset>("texture/signin", "signin"));
         }
     }
 }

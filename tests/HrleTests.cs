@@ -175,6 +175,17 @@ namespace Tests
 			RunFramesUntil(() => firstCalled);
 		}
 
+		[Fact]
+		public void FailedCacheWriteGivesNullAndLetsTheNextDownloadRun()
+		{
+			HrleWorker worker = NewWorker();
+			HrleConfig config = worker.LoadConfig();
+			// A folder where the segments cache goes makes its write fail.
+			Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "hrle_segments.json"));
+			Assert.Null(Download(worker, Urls("CS_HRLE_SEGMENTS", "segments.json"), config));
+			Assert.NotNull(Download(worker, Urls("CS_HRLE_SAVEME_TYPES", "saveme.json"), config));
+		}
+
 		[Theory]
 		[InlineData("missing.json")]
 		[InlineData("bad.json")]

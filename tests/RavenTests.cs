@@ -122,9 +122,21 @@ namespace Tests
             AddEvent(track, color, 0, 0.2);
             material.SetColor(ValueId, new Color(0.2f, 0.5f, 0.7f, 0.3f));
 
+            // A new colour or vector component, its flags left as they are, applies every channel.
+            RavenMaterialPropertyColor whole = track.gameObject.AddComponent<RavenMaterialPropertyColor>();
+            whole.m_TargetMaterialPropertyId = EarlyId;
+            whole.m_EndValue = new Color(0.1f, 0.2f, 0.3f, 0.4f);
+            AddEvent(track, whole, 0, 0.2);
+            RavenMaterialPropertyVector4 vector = track.gameObject.AddComponent<RavenMaterialPropertyVector4>();
+            vector.m_TargetMaterialPropertyId = GlobalId;
+            vector.m_EndValue = new Vector4(1, 2, 3, 4);
+            AddEvent(track, vector, 0, 0.2);
+
             sequence.Play(true, true);
 
             Assert.Equal(new Color(1, 0.5f, 0, 1), material.GetColor(ValueId));
+            Assert.Equal(new Color(0.1f, 0.2f, 0.3f, 0.4f), material.GetColor(EarlyId));
+            Assert.Equal(new Vector4(1, 2, 3, 4), material.GetVector(GlobalId));
         }
 
         [Fact]

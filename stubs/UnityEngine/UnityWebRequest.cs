@@ -6,7 +6,7 @@ using System.Net.Http;
 
 namespace UnityEngine.Experimental.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         private static readonly HttpClient Client = new HttpClient();
 
@@ -63,8 +63,18 @@ namespace UnityEngine.Experimental.Networking
             return new AsyncOperation();
         }
 
+        // Nothing native to free here; the download handler is let go with the request when
+        // disposeDownloadHandlerOnDispose is set.
+        public void Dispose()
+        {
+            if (disposeDownloadHandlerOnDispose)
+            {
+                downloadHandler = null;
+            }
+        }
+
         // Reads url (GET or HEAD) and hands the body to handler in chunks; returns the HTTP status, 0 for a file.
-        // Throws when the connection or the file read fails.
+        // Throws when the connection or the file read fails, or when the handler stops the transfer.
         internal static long Transfer(string url, string method, Dictionary<string, string> headers, DownloadHandler handler, Dictionary<string, string> responseHeaders)
         {
             long code = 0;
@@ -105,8 +115,12 @@ namespace UnityEngine.Experimental.Networking
                     }
                     byte[] buffer = new byte[16384];
                     int n;
-                    while ((n = body.Read(buffer, 0, buffer.Length)) > 0 && handler.ReceiveData(buffer, n))
+                    while ((n = body.Read(buffer, 0, buffer.Length)) > 0)
                     {
+                        if (!handler.ReceiveData(buffer, n))
+                        {
+                            throw new IOException("Request aborted");
+                        }
                     }
                     handler.CompleteContent();
                 }

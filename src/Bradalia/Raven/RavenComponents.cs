@@ -60,11 +60,11 @@ namespace Bradalia.Raven {
 
         /// <summary>
         /// Must hold at least four entries, because ProcessValueComponents indexes it up to 3
-        /// without a length check.
+        /// without a length check. A new component applies every channel.
         /// </summary>
         [ObjectProperty(TorraNexProperty.PropertyAttribute.Preload)]
         [SerializeField]
-        private Boolean[] m_ApplyValues = new Boolean[0];
+        private Boolean[] m_ApplyValues = new Boolean[] { true, true, true, true };
 
         #region Behavior
 
@@ -131,7 +131,7 @@ namespace Bradalia.Raven {
 
         [ObjectProperty(TorraNexProperty.PropertyAttribute.Preload)]
         [SerializeField]
-        private Boolean[] m_ApplyValues = new Boolean[0];
+        private Boolean[] m_ApplyValues = new Boolean[] { true, true, true, true };
 
         #region Behavior
 

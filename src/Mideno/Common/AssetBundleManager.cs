@@ -431,6 +431,14 @@ namespace Mideno.Common
                     {
                         yield return null;
                     }
+                    // A request for the same bundle may have loaded it while this one waited; the
+                    // engine would refuse it a second time.
+                    assetBundle = FindInDynamicList(bundleName);
+                    if (assetBundle)
+                    {
+                        completeCallback(assetBundle);
+                        yield break;
+                    }
                     assetBundle = request.assetBundle;
                     if (assetBundle == null)
                     {
@@ -639,7 +647,9 @@ namespace Mideno.Common
             public bool Release()
             {
                 this.count--;
-                if (this.count == 0)
+                // A bundle from LoadDynamicABundles that no lookup retained starts at 0 and goes
+                // below it here.
+                if (this.count <= 0)
                 {
                     assetBundle.Unload(true);
                     return true;

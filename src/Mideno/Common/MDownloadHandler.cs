@@ -48,6 +48,8 @@ namespace Mideno.Common
                 _fileStream.Dispose();
 
                 JKDebug.LogError("e=" + e.Message, true);
+                // Stops the download, which then reports an error.
+                return false;
             }
 
             _callback(dataLength);
@@ -59,6 +61,13 @@ namespace Mideno.Common
         {
             _fileStream.Close();
             _fileStream.Dispose();
+        }
+
+        // CompleteContent runs only for a finished download, so after an abort or a network
+        // error the caller closes the file here.
+        public void Close()
+        {
+            _fileStream.Close();
         }
 
         protected override void ReceiveContentLength(int contentLength)

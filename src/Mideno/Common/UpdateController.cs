@@ -159,11 +159,14 @@ namespace Mideno.Common
             if (_remoteManifest == null)
             {
                 OnFail(ECode.RemoteManifestConnectError, "cann't get remote assetbundle manifest");
-                callback(0, 0);
                 yield break;
             }
 
             yield return _monoBehaviour.StartCoroutine(LoadLocalManifest());
+            if (_streamingManifest == null)
+            {
+                yield break;
+            }
 
             AssetBundleManifest localManifest = _persistentManifest != null ? _persistentManifest : _streamingManifest;
             GetAssetToDownload(localManifest, out _assetToDownload, out _assetToRemove);
@@ -391,6 +394,7 @@ namespace Mideno.Common
                     });
 
                     yield return unityWebRequest.Send();
+                    ((MDownloadHandler)unityWebRequest.downloadHandler).Close();
                     if (!unityWebRequest.isError)
                     {
                         if (unityWebRequest.responseCode == (long)HttpStatusCode.OK ||
@@ -409,11 +413,13 @@ namespace Mideno.Common
 
                             _completeFileCount++;
                             state = true;
+                            unityWebRequest.Dispose();
                             continue;
                         }
                     }
 
                     OnFail(ECode.DownloadAssetBundleFail, unityWebRequest.responseCode + ":" + unityWebRequest.error);
+                    unityWebRequest.Dispose();
                     break;
                 }
             }
@@ -509,6 +515,7 @@ namespace Mideno.Common
             });
 
             yield return unityWebRequest.Send();
+            ((MDownloadHandler)unityWebRequest.downloadHandler).Close();
             if (!unityWebRequest.isError)
             {
                 if (unityWebRequest.responseCode == (long)HttpStatusCode.OK ||
@@ -535,7 +542,7 @@ namespace Mideno.Common
 
                     if (state)
                     {
-                        _completeFileSize++;
+                        _completeFileCount++;
                     }
                 }
                 else
@@ -549,6 +556,7 @@ namespace Mideno.Common
                 state = false;
                 OnFail(ECode.DownloadAssetBundleFail, unityWebRequest.responseCode + ":" + unityWebRequest.error);
             }
+            unityWebRequest.Dispose();
 
             if (state)
             {

@@ -192,18 +192,25 @@ namespace Renrebex.ColorSwitch.Hrle
 			Executor main = new Executor();
 			SimpleWorker.RunAsync(() =>
 			{
-				HrleConfig config = UpdateConfig(
-					saveMeTypesUrl,
-					diffPacksUrl,
-					segmentsUrl,
-					levelsUrl,
-					currentConfig);
-
-				main.Post(() =>
+				HrleConfig config = null;
+				try
 				{
-					IsDownloadInProgress = false;
-					callback(config);
-				});
+					config = UpdateConfig(
+						saveMeTypesUrl,
+						diffPacksUrl,
+						segmentsUrl,
+						levelsUrl,
+						currentConfig);
+				}
+				finally
+				{
+					// Also after a failed fetch or cache write, so later downloads are not refused.
+					main.Post(() =>
+					{
+						IsDownloadInProgress = false;
+						callback(config);
+					});
+				}
 			});
 		}
 
@@ -253,8 +260,9 @@ namespace Renrebex.ColorSwitch.Hrle
 					segmentsJ,
 					levelsJ);
 			}
-			catch (System.Exception)
+			catch (System.Exception e)
 			{
+				O7Log.ErrorT(Tag, e, "Cannot unmarshal downloaded config");
 				return null;
 			}
 

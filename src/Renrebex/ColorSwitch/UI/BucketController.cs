@@ -43,6 +43,7 @@ namespace Renrebex.ColorSwitch.UI {
     public void Refresh(BucketData data) {
       if (IsFirstBucket) {
         IsFirstBucket     = false;
+        Data              = data;
         PreviousBlockData = data.PrimaryBlockData;
         BlockCurrent.RenderBlock(data.PrimaryBlockData);
         return;

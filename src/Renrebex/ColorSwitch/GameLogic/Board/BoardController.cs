@@ -1291,9 +1291,8 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
         }
 
         private void HandleCreateEventFastForward(CreateEventData createEvent) {
-            // Any CreateType other than the enum's default member counts as a move here. The
-            // normal path counts only Top creations of non-shifter blocks.
-            if (createEvent.CreateType != default(CreateType)) {
+            // As in normal playback, only Top creations of non-shifter blocks count as a move.
+            if (createEvent.CreateType == CreateType.Top && createEvent.BlockData.BlockType != BlockType.Shifter) {
                 GameManager.ScoreManager.DidMove();
             }
         }

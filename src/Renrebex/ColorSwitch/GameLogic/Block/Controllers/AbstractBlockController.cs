@@ -193,6 +193,9 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
 
         protected float DebugStartFlyInTime;
 
+        // The sequence type the running fly-in plays under, for FlyInFastforward to end it.
+        SequenceType FlyInSequenceType;
+
         /// <summary>
         /// The renderer's starting transform is captured once here, because ResetTransform restores
         /// it on every pool pop. If BlockRenderer is null these stay unset, and ResetTransform
@@ -478,6 +481,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
             {
                 sequenceType = SequenceType.BoosterPop;
             }
+            FlyInSequenceType = sequenceType;
             RavenSequence sequence = PopSequence(sequenceType);
             gameObject.transform.localScale = initScale;
             Camera startCamera = GameUiController.Instance.UICamera;
@@ -540,14 +544,13 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
         }
 
         /// <summary>
-        /// This snaps a flying block onto its target and ends its fly-in immediately. It only looks
-        /// up the FlyIn entry, so a block flying in under any other sequence type (powerbar,
-        /// bucket, booster pop) throws here.
+        /// This snaps a flying block onto its target and ends its fly-in immediately, whichever
+        /// sequence type (top, powerbar, bucket, booster pop) it flies in under.
         /// </summary>
         void FlyInFastforward(BurstEventData burstInfo = null)
         {
             RavenSequenceHolder sequenceHolder;
-            ActiveSequences.TryGetValue((int)SequenceType.FlyIn, out sequenceHolder);
+            ActiveSequences.TryGetValue((int)FlyInSequenceType, out sequenceHolder);
 
             if (sequenceHolder == null)
             {
