@@ -128,7 +128,7 @@ namespace Tests
             whole.m_EndValue = new Color(0.1f, 0.2f, 0.3f, 0.4f);
             AddEvent(track, whole, 0, 0.2);
             RavenMaterialPropertyVector4 vector = track.gameObject.AddComponent<RavenMaterialPropertyVector4>();
-            vector.m_TargetMaterialPropertyId = GlobalId;
+            vector.m_TargetMaterialPropertyId = Shader.PropertyToID("_Offset");
             vector.m_EndValue = new Vector4(1, 2, 3, 4);
             AddEvent(track, vector, 0, 0.2);
 
@@ -136,7 +136,7 @@ namespace Tests
 
             Assert.Equal(new Color(1, 0.5f, 0, 1), material.GetColor(ValueId));
             Assert.Equal(new Color(0.1f, 0.2f, 0.3f, 0.4f), material.GetColor(EarlyId));
-            Assert.Equal(new Vector4(1, 2, 3, 4), material.GetVector(GlobalId));
+            Assert.Equal(new Vector4(1, 2, 3, 4), material.GetVector("_Offset"));
         }
 
         [Fact]
