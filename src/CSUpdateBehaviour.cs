@@ -142,7 +142,7 @@ public class CSUpdateBehaviour : UpdateBehaviour
 	{
 		_totalSize = totalSize;
 		// Bytes to megabytes with one decimal, e.g. 5242880 / 1048576 gives "5.0".
-		string size = ((float)(totalSize / (1024f * 1024f))).ToString ("0.0");
+		string size = (totalSize / (1024f * 1024f)).ToString ("0.0");
 		// With nothing to download, the notice is skipped and completion runs at once.
 		if (_totalSize == 0) {
 			OnUpdateComplete ();
@@ -226,8 +226,8 @@ public class CSUpdateBehaviour : UpdateBehaviour
 	{
 		// Fraction of the total, e.g. 1048576 of 4194304 bytes gives 0.25.
 		_progress = (completeSize) / ((float)_totalSize);
-		_txt_progress.text = ((float)(completeSize / (1024f * 1024f))).ToString ("0.0") + "M/" + 
-			((float)(_totalSize / (1024f * 1024f))).ToString ("0.0") + "M";
+		_txt_progress.text = (completeSize / (1024f * 1024f)).ToString ("0.0") + "M/" + 
+			(_totalSize / (1024f * 1024f)).ToString ("0.0") + "M";
 	}
 	
 	/// <summary>
@@ -244,7 +244,7 @@ public class CSUpdateBehaviour : UpdateBehaviour
 		// A DLL update that was not skipped needs an app restart instead of entering the game.
 		if (AppInfo.Instance.IsNeedUpdateDll() && !isJumpUpdate) {
 			if (!DisableUpdate) {
-				AndroidManager.Instance.ActivityCall("onRestartGame", new object[]{"Move"});
+				AndroidManager.Instance.ActivityCall("onRestartGame", "Move");
 			}
 		} else {
 			GoToGame();

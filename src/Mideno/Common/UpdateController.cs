@@ -233,7 +233,7 @@ namespace Mideno.Common
                 AssetBundle onlineBundle = AssetBundle.LoadFromMemory(_remoteWebRequest.downloadHandler.data);
                 if (onlineBundle)
                 {
-                    _remoteManifest = onlineBundle.LoadAsset<AssetBundleManifest>("assetbundlemanifest");
+                    _remoteManifest = onlineBundle.LoadAsset<AssetBundleManifest>(AssetBundleManager.mainManifestName);
                     onlineBundle.Unload(false);
                 }
             }
@@ -255,7 +255,7 @@ namespace Mideno.Common
                 OnFail(ECode.NotLocalManifest, "cann't load local manifest");
                 yield break;
             }
-            _streamingManifest = localBundle.LoadAsset<AssetBundleManifest>("assetbundlemanifest");
+            _streamingManifest = localBundle.LoadAsset<AssetBundleManifest>(AssetBundleManager.mainManifestName);
             localBundle.Unload(false);
 
             localPath = AssetBundleManager.persistentPath + "StreamingAssets";
@@ -274,7 +274,7 @@ namespace Mideno.Common
             }
             if (localBundle != null)
             {
-                _persistentManifest = localBundle.LoadAsset<AssetBundleManifest>("assetbundlemanifest");
+                _persistentManifest = localBundle.LoadAsset<AssetBundleManifest>(AssetBundleManager.mainManifestName);
                 localBundle.Unload(false);
             }
         }
@@ -314,7 +314,7 @@ namespace Mideno.Common
                 }
                 if (tempBundle != null)
                 {
-                    AssetBundleManifest tmpManifest = tempBundle.LoadAsset<AssetBundleManifest>("assetbundlemanifest");
+                    AssetBundleManifest tmpManifest = tempBundle.LoadAsset<AssetBundleManifest>(AssetBundleManager.mainManifestName);
                     for (int i = assetToDownload.Count - 1; i >= 0; i--)
                     {
                         if (tmpManifest.GetAssetBundleHash(assetToDownload[i]).Equals(_remoteManifest.GetAssetBundleHash(assetToDownload[i])) &&
@@ -452,7 +452,7 @@ namespace Mideno.Common
 
             if (state)
             {
-                PlayerPrefs.SetInt("InstallReady", 1);
+                PlayerPrefs.SetInt(AssetBundleManager.assetInstallPref, 1);
                 PlayerPrefs.Save();
                 OnUpdateABComplete();
             }
@@ -462,18 +462,17 @@ namespace Mideno.Common
         {
             JKDebug.Log("tmpPath=" + tmpPath);
             long bytePos = 0;
-            string tmpFilePath = tmpPath;
-            if (File.Exists(tmpFilePath))
+            if (File.Exists(tmpPath))
             {
                 if (useCarryOn)
                 {
-                    var localfile = File.Open(tmpFilePath, FileMode.OpenOrCreate);
+                    var localfile = File.Open(tmpPath, FileMode.OpenOrCreate);
                     bytePos = localfile.Length;
                     localfile.Close();
                 }
                 else
                 {
-                    File.Delete(tmpFilePath);
+                    File.Delete(tmpPath);
                 }
             }
 
@@ -482,7 +481,7 @@ namespace Mideno.Common
             request.chunkedTransfer = true;
             request.disposeDownloadHandlerOnDispose = true;
             request.SetRequestHeader("Range", string.Format("bytes={0}-", bytePos));
-            request.downloadHandler = new MDownloadHandler(tmpFilePath, callback);
+            request.downloadHandler = new MDownloadHandler(tmpPath, callback);
 
             return request;
         }

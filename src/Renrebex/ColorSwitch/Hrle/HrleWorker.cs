@@ -80,13 +80,11 @@ namespace Renrebex.ColorSwitch.Hrle
 			// this call.
 			List<HrleLevel> levels = PrepareLevels(levelsCacheJ, segments, diffPacks);
 
-			HrleConfig config = new HrleConfig(
+			return new HrleConfig(
 				saveMeTypes,
 				diffPacks,
 				segments,
 				levels);
-
-			return config;
 		}
 
 		public void DownloadConfig(JSONNode urlsJ, HrleConfig currentConfig, System.Action<HrleConfig> callback)

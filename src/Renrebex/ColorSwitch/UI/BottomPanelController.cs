@@ -212,10 +212,9 @@ namespace Renrebex.ColorSwitch.UI {
     public void ShowPowerUpActivatedHint(PowerUpType powerUpType) {
       switch (powerUpType) {
         case PowerUpType.None:
-          Vector3 locScale = PowerupPnl.localScale;
           // A zero scale means the hint panel is already hidden, so replaying Hide and touching
           // hover is skipped.
-          if (locScale.x <= 0 || PowerupPnl.localScale.y <= 0) {
+          if (PowerupPnl.localScale.x <= 0 || PowerupPnl.localScale.y <= 0) {
             return;
           }
 

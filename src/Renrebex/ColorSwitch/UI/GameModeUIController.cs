@@ -53,8 +53,7 @@ namespace Renrebex.ColorSwitch.UI {
         this.Goal1LayoutElement.enabled = this.Goal2LayoutElement.enabled = this.GameModeUiData.AreMultipleGoals;
 
         if (this.GameModeUiData.AreMultipleGoals) {
-          float newHeight = this.DoubleGoalHeight;
-          this.GameModeIconLayout2.preferredHeight = this.GameModeIconLayout1.preferredHeight = newHeight;
+          this.GameModeIconLayout2.preferredHeight = this.GameModeIconLayout1.preferredHeight = this.DoubleGoalHeight;
         }
         else {
           this.GameModeIconLayout1.preferredHeight = this.SingleGoalHeight;

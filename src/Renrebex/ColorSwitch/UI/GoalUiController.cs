@@ -72,7 +72,7 @@ namespace Renrebex.ColorSwitch.UI {
 
       if (goalStatus == GoalStatus.Achieved) {
         GoalAchievedSequence.Play(false, !animate);
-        Manager<MessageEventManager>.Instance.Post(-1736305249, 0, 0, 0f, 0f);
+        Manager<MessageEventManager>.Instance.Post(-1736305249, 0);
       }
       else if (goalStatus == GoalStatus.Failed) {
         GoalFailedSequence.Play(false, !animate);

@@ -551,9 +551,9 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
         public void GenerateFillMaps(CSLevelData levelData) {
             // These masks hold one bit per BlockType value. A block type counts as filling when
             // its bit lies inside the mask.
-            const int layerFlags = (1 << 11) | (1 << 23);
+            const int layerFlags = (1 << (int) BlockType.Hole) | (1 << (int) BlockType.Void);
 
-            const int glassLayerFlags = (1 << 13);
+            const int glassLayerFlags = (1 << (int) BlockType.Glass);
 
             // Inverted: the board map starts fully filled, cells holding a block of the two masked
             // types become holes (0), and cells of any other listed type stay filled.
@@ -659,7 +659,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Board
             var screenWidth = 2.0f * camera.aspect;
 
             // Empty top rows are left out of the framing, and the count is clamped to 1..11.
-            var rows = (int)Mathf.Clamp(BoardData.Rows - rowsToIgnore, minBoardRows, maxBoardRows);
+            var rows = Mathf.Clamp(BoardData.Rows - rowsToIgnore, minBoardRows, maxBoardRows);
             var columns = BoardData.Columns;
             var biggerBoardHeight = (maxBoardRows + boardBlockPadding) * BlockSize;
             var smallerBoardWidth = (smallerBoardRows + boardBlockPadding) * BlockSize;

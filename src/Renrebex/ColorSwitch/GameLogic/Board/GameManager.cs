@@ -662,8 +662,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Board {
 			this.BucketManager.ShuffleBucket(this.ScoreManager.MovesLeft, saveMeType, ensureNextRandom);
 
 			if (this.OnBucketBlockUpdate != null) {
-				BucketData bucket = this.BucketManager.BucketData;
-				this.OnBucketBlockUpdate(bucket);
+				this.OnBucketBlockUpdate(this.BucketManager.BucketData);
 			}
 		}
 
@@ -797,8 +796,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Board {
 		public void GameOverTrackingEvent(GameExitTrigger trigger) {
 			var numStars = this.CalculateAchievedStarCount();
 			if (this.LevelStatsData.HighScore > 0 && this.LevelStatsData.AchievedStarCount == 0) {
-				var tempStars = CalculateAchievedStarCount(this.LevelStatsData.HighScore, this.LevelData.ScoreGoalsStar);
-				numStars = Math.Max(tempStars, numStars);
+				numStars = Math.Max(CalculateAchievedStarCount(this.LevelStatsData.HighScore, this.LevelData.ScoreGoalsStar), numStars);
 			}
 
 			// The stats are written to storage only when ChangeLevelSuccess reports a change.

@@ -41,7 +41,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
 
         public BlockData Data { get; private set; }
 
-        [HeaderAttribute("Graphics")]
+        [Header("Graphics")]
         [SerializeField]
         public BlockRenderer BlockRenderer;
         [SerializeField]
@@ -88,9 +88,9 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
             get { return false; }
         }
 
-        protected Nullable<Vector3> BlockRendererOriginalPosition;
-        protected Nullable<Vector3> BlockRendererOriginalRotation;
-        protected Nullable<Vector3> BlockRendererOriginalScale;
+        protected Vector3? BlockRendererOriginalPosition;
+        protected Vector3? BlockRendererOriginalRotation;
+        protected Vector3? BlockRendererOriginalScale;
 
         private bool IsFlyingIn;
         private bool IsLanded;
@@ -603,7 +603,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
             // argument. The argument only picks the sequence and the "BlockType" parameter.
             Transform endTransform = GameUiController.Instance.GetGoalUITargetObject(BlockType);
             // endTransform is read here before the Assert below checks it for null.
-            Vector4 startTangent = GetFlyoutStartTangent((Vector4)transform.position, (Vector4)endTransform.position);
+            Vector4 startTangent = GetFlyoutStartTangent(transform.position, endTransform.position);
 
             Assert.NotNull(startCamera, "startCamera");
             Assert.NotNull(endCamera, "endCamera");
@@ -617,7 +617,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
             sequence.SetObjectParameter(StartCameraParameterName, startCamera);
             sequence.SetObjectParameter(EndCameraParameterName, endCamera);
             sequence.SetObjectParameter(EndTransformParameterName, endTransform);
-            sequence.SetVectorParameter(StartPositionParameterName, (Vector4)transform.position);
+            sequence.SetVectorParameter(StartPositionParameterName, transform.position);
             sequence.SetActorParameter(RootActorName, gameObject);
             sequence.SetActorParameter(GraphicsHolderActorName, GraphicsHolder);
             sequence.SetVectorParameter("StartTangent", startTangent);
@@ -688,8 +688,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
         {
             float boardHeight = Board.BoardHeight;
             float effectDuration = 1.25f / boardHeight;
-            float delay = (boardHeight - blockIndex.Row) * effectDuration;
-            return delay;
+            return (boardHeight - blockIndex.Row) * effectDuration;
         }
 
         public virtual void SetFireTouchedSequenceActors()
@@ -827,8 +826,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
 
         public bool IsSequenceActive(SequenceType sequenceType)
         {
-            RavenSequenceHolder sequenceHolder = GetSequenceHolder(sequenceType);
-            return sequenceHolder != null;
+            return GetSequenceHolder(sequenceType) != null;
         }
 
         RavenSequenceHolder GetSequenceHolder(SequenceType sequenceType)
@@ -1014,8 +1012,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
                         "SequenceHolder=" + holder.name + " gameObject=" + gameObject.name);
                 }
 
-                RavenSequence sequence = holder.Sequence;
-                FinishPlayingSequence(sequence);
+                FinishPlayingSequence(holder.Sequence);
                 SequencesPoolManager.Push(holder);
             }
 
