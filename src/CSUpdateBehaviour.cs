@@ -84,22 +84,22 @@ public class CSUpdateBehaviour : UpdateBehaviour
     }
 
 	void init(){
-		_btn_yes.onClick.AddListener( () => { OnButtonNoClick("yes"); });
-		_btn_no.onClick.AddListener( () => { OnButtonNoClick("no"); });
+		_btn_yes.onClick.AddListener( () => { OnButtonClick("yes"); });
+		_btn_no.onClick.AddListener( () => { OnButtonClick("no"); });
 		// Skipping after an error sets _disableUpdate, so the Android restart and completion calls
 		// are not made later. Clearing _ecode sends "retry" to a fresh update check.
 		_btn_noByError.onClick.AddListener( () => { 
 			_disableUpdate = true;
 			_ecode = ECode.None;
-			OnButtonNoClick("retry"); 
+			OnButtonClick("retry"); 
 		});
 		_btn_retry.onClick.AddListener( () => { 
 			_ecode = ECode.None;
-			OnButtonNoClick("retry"); 
+			OnButtonClick("retry"); 
 		});
 	}
 	
-	void OnButtonNoClick(string type){
+	void OnButtonClick(string type){
 		switch (type) {
 		case "yes":
 			_updateNoticPnl.gameObject.SetActive(false);
@@ -203,7 +203,7 @@ public class CSUpdateBehaviour : UpdateBehaviour
 		default:
 			_disableUpdate = true;
 			_ecode = ECode.None;
-			OnButtonNoClick("retry"); 
+			OnButtonClick("retry"); 
 			break;
 		}
 	}

@@ -91,9 +91,9 @@ namespace Mideno.Common
 
         void OnABCheckEnd(string verCode, int totalAmount, int totalSize)
         {
-            AppInfo.Instance.GetRemoteDllMD5Hash(_monoBehaviour, (ret) =>
+            AppInfo.Instance.GetRemoteDllMD5Hash(_monoBehaviour, (error) =>
             {
-                if (string.IsNullOrEmpty(ret))
+                if (string.IsNullOrEmpty(error))
                 {
                     if (AppInfo.Instance.IsNeedUpdateDll())
                     {
@@ -138,7 +138,7 @@ namespace Mideno.Common
                 }
                 else
                 {
-                    OnFail(ECode.RemoteConfigConnectError, "cann't connect to remote source server，" + ret);
+                    OnFail(ECode.RemoteConfigConnectError, "cann't connect to remote source server，" + error);
                 }
             });
         }
@@ -192,7 +192,7 @@ namespace Mideno.Common
                 }
             }
 
-            bool state = false;
+            bool getSizeFailed = false;
             string path = string.Empty;
 
             _totalFileSize = 0;
@@ -211,11 +211,11 @@ namespace Mideno.Common
                         }
                         else
                         {
-                            state = true;
+                            getSizeFailed = true;
                         }
                     }));
             }
-            if (state)
+            if (getSizeFailed)
             {
                 OnFail(ECode.GetRemoteSizeFail, "get remote source bundle size fail");
                 yield break;

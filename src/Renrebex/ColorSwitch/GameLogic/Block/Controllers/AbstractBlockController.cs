@@ -33,7 +33,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
 
         protected const string BlockRendererActorName = "gpBlock";
         protected const string GlowRendererActorName = "gpGlow";
-        protected const string InitialScaleActorName = "InitialScale";
+        protected const string InitialScaleParameterName = "InitialScale";
 
         public abstract BlockType BlockType { get; }
 
@@ -530,7 +530,7 @@ namespace Renrebex.ColorSwitch.GameLogic.Block.Controllers
             sequence.SetObjectParameter(StartTransformParameterName, startTransform);
             sequence.SetObjectParameter(EndTransformParameterName, targetBlock.transform);
             sequence.SetActorParameter(RootActorName, gameObject);
-            sequence.SetVectorParameter(InitialScaleActorName, initScale);
+            sequence.SetVectorParameter(InitialScaleParameterName, initScale);
             // A Shifter always gets false here, whatever target is given.
             sequence.SetBoolParameter("TargetExistsCondition", targetBlock != null && BlockType != BlockType.Shifter);
             sequence.SetActorParameter("OldBlockGraphicHolder", targetBlock.GraphicsHolder.gameObject);
